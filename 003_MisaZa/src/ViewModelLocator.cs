@@ -1,0 +1,32 @@
+using System;
+using System.Net.Http;
+using System.Reflection;
+using CutwiseAgentClient;
+using CutwiseAgentCommon;
+using CutwiseAgentCommon.Exceptions;
+using CutwiseAgentCommon.Models;
+using CutwiseAgentCommon.Utils;
+using Microsoft.WindowsAPICodePack.Shell;
+using MisaZa.Services;
+using Unity;
+using Unity.Lifetime;
+
+namespace MisaZa;
+
+public class ViewModelLocator
+{
+    private UnityContainer container;
+    private static string dbPath = "DataSource=" + DbPath.GetPath();
+
+    public ViewModelLocator()
+    {
+        container = new UnityContainer();
+
+        container.RegisterType<IAgentConfig, ConfigService>( new ContainerControlledLifetimeManager());
+        container.RegisterType<FileTaskRepositoryService>(new ContainerControlledLifetimeManager());
+        container.RegisterInstance(new CutwiseAgentPipeClient("CutwiseAgent", Assembly.GetExecutingAssembly().GetName().Version.ToString(), true), new ContainerControlledLifetimeManager());
+        container.RegisterType<ICutwiseAgentClient, CutwiseAgentPipeClient>(new ContainerControlledLifetimeManager());
+    }
+
+    public MainWindowViewModel MainVM => container.Resolve<MainWindowViewModel>();
+}

@@ -1,0 +1,13 @@
+using System.Windows.Controls;
+
+namespace MisaZa.Views.LoginView 
+{
+    public partial class LoginView : UserControl
+    {
+        public LoginView()
+        {
+            InitializeComponent();
+        }
+
+    }
+}
