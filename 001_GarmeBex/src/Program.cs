@@ -9,6 +9,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Net.Http;
 using System.Reflection;
 using System.Security.AccessControl;
@@ -115,6 +116,19 @@ namespace GarmeBex
             passwordTokenRequest.Headers.Add("X-Client", "Cutwise Agent " + Assembly.GetExecutingAssembly().GetName().Version.ToString());
         }
 
+        /// <summary>
+        /// The upload clients go through the NetBox proxy when its IP is set.
+        /// </summary>
+        private static HttpMessageHandler CreateUploadHandler(ProxyConfig proxy)
+        {
+            var handler = new HttpClientHandler();
+            if (!string.IsNullOrEmpty(proxy.IP))
+            {
+                handler.Proxy = new WebProxy(new UriBuilder(string.IsNullOrEmpty(proxy.Protocol) ? "http" : proxy.Protocol, proxy.IP, proxy.Port).Uri);
+            }
+            return handler;
+        }
+
         public static void Main(string[] args)
         {
             // Run blocks until the host stops, whether it runs as a console process or under the
@@ -172,13 +186,18 @@ namespace GarmeBex
                         {
                             c.DefaultRequestHeaders.Add("X-Client", "Cutwise Agent " + Assembly.GetExecutingAssembly().GetName().Version.ToString());
                         }
-                        );
+                        ).ConfigurePrimaryHttpMessageHandler(() => CreateUploadHandler(config.ProxyConfig));
                     services.AddPasswordAccessTokenClient("upload_api_auth", "upload_api_auth", client =>
                     {
                         client.DefaultRequestHeaders.Add("X-Client", "Cutwise Agent " + Assembly.GetExecutingAssembly().GetName().Version.ToString());
-                    });
+                    }).ConfigurePrimaryHttpMessageHandler(() => CreateUploadHandler(config.ProxyConfig));
                     services.AddSingleton<IHttpLogger, HttpLogger>();
                     services.AddSingleton<ICutwiseLogin, CutwiseLoginService>();
+                    // The tray app, running as a user, reads the file the service creates.
+                    if (OperatingSystem.IsWindows())
+                    {
+                        GrantFullPermission(CutwiseAgentCommon.DbPath.GetPath());
+                    }
                     // The context and its options are both scoped, giving one instance per DI
                     // scope.
                     services.AddDbContext<ApplicationDbContext>(options =>
@@ -196,8 +215,10 @@ namespace GarmeBex
                     services.AddHostedService<Worker>();
                 })
                 .UseSerilog((hostingContext, loggerConfiguration) => loggerConfiguration
+                    .MinimumLevel.Override("Microsoft", LogEventLevel.Warning)
+                    .MinimumLevel.Override("System.Net.Http.HttpClient", LogEventLevel.Warning)
                     .ReadFrom.Configuration(hostingContext.Configuration)
-                    .WriteTo.Console()
+                    .WriteTo.Logger(lc => lc.Filter.ByExcluding(Matching.FromSource("GarmeBex.HttpLogger")).WriteTo.Console())
                     .WriteTo.Logger(lc => lc.Filter.ByExcluding(Matching.FromSource("GarmeBex.HttpLogger")).WriteTo.File(
                             logPath,
                             rollingInterval: RollingInterval.Infinite,

@@ -51,8 +51,8 @@ namespace GarmeBex
                         .Where(t => t.Status != UploadTaskStatus.Error
                                  && t.Status != UploadTaskStatus.Completed
                                  && t.Status != UploadTaskStatus.Cancelled
-                                 && t.Status != UploadTaskStatus.EstimationCompleted
-                                 && t.Status != UploadTaskStatus.EstimationError
+                                 && t.Status != UploadTaskStatus.Downloaded
+                                 && t.Status != UploadTaskStatus.Done
                                  ).ToListAsync();
                     return tasks;
                 }
@@ -139,10 +139,10 @@ namespace GarmeBex
                     allTasks = await dbContext.UploadTasks.Where(t => (t.Status != UploadTaskStatus.Completed
                                                                         && t.Status != UploadTaskStatus.Error
                                                                         && t.Status != UploadTaskStatus.Cancelled
-                                                                        && t.Status != UploadTaskStatus.EstimationCompleted
-                                                                        && t.Status != UploadTaskStatus.EstimationError)
+                                                                        && t.Status != UploadTaskStatus.Downloaded
+                                                                        && t.Status != UploadTaskStatus.Done)
                                                                         || (t.Status == UploadTaskStatus.Completed        // inconsistency happened after upgrade.
-                                                                            && t.SaveOptions == SaveOptions.DraravoCloud
+                                                                            && t.SaveOptions == SaveOptions.StoreAndSave
                                                                             && !String.IsNullOrEmpty(t.SaveUrl))
                                                                         || (t.Status == UploadTaskStatus.Completed
                                                                             && t.SaveLink))
@@ -210,7 +210,7 @@ namespace GarmeBex
                         JsonMetaData = param.JsonMetaData,
                         SaveOptions = param.SaveOption,
                         SaveFilePath = param.SavePath,
-                        UploadType = param.Estimate ? UploadType.Estimate : UploadType.Production,
+                        UploadType = param.Estimate ? UploadType.Estimate : UploadType.Normal,
                         SaveLink = param.SaveLink,
                         Tag = param.Tag
                     };
@@ -286,8 +286,8 @@ namespace GarmeBex
                     if (newStatus == UploadTaskStatus.Cancelled && ls >= UploadTaskStatus.SendingToCloud)
                         return false; // if iddle interrupt falls in the process of sending to cloud - ignore.
 
-                    if (ls == UploadTaskStatus.Cancelled && (newStatus != UploadTaskStatus.Completed || task.SaveOptions != SaveOptions.DraravoCloud)
-                                                         && (newStatus != UploadTaskStatus.EstimationError && newStatus != UploadTaskStatus.EstimationCompleted
+                    if (ls == UploadTaskStatus.Cancelled && (newStatus != UploadTaskStatus.Completed || task.SaveOptions != SaveOptions.StoreAndSave)
+                                                         && (newStatus != UploadTaskStatus.Done && newStatus != UploadTaskStatus.Downloaded
                                                              && newStatus != UploadTaskStatus.Prepared))// For DraravoCloud we still need to handle saveurl
                     {
                         return false;
@@ -332,8 +332,8 @@ namespace GarmeBex
                                 task.EstimationData = url;
                             }
                             break;
-                        case UploadTaskStatus.EstimationCompleted:
-                        case UploadTaskStatus.EstimationError:
+                        case UploadTaskStatus.Downloaded:
+                        case UploadTaskStatus.Done:
                             task.CompletedTimeStamp = DateTime.Now;
                             if (additionalParams.Length == 1 && additionalParams[0] is string tmp)
                             {

@@ -68,13 +68,13 @@ namespace GarmeBex
             _command.ReplayCommandsStream.SubscribeOn(System.Reactive.Concurrency.Scheduler.Default).Subscribe(command_ReplayUploadFileTask);
             _command.HttpRequestStream.SubscribeOn(System.Reactive.Concurrency.Scheduler.Default).Subscribe(command_MakeGetRequest);
             // new task creatd
-            _events.FileEventsStream.Where((e) => e.PostStatus == UploadTaskStatus.Created)
+            _events.FileEventsStream.Where((e) => e.PostStatus == UploadTaskStatus.NewTask)
                 .Subscribe((e) => { HandleNewTask(e.UploadTask); });
             // ready for upload
-            _events.FileEventsStream.Where((e) => e.PostStatus == UploadTaskStatus.ReadyToUpload)
+            _events.FileEventsStream.Where((e) => e.PostStatus == UploadTaskStatus.Prepared)
                 .Subscribe(async (e) => await HandleReadyToUploadTask(e.UploadTask));
             // files error with retry
-            _events.FileEventsStream.Where((e) => e.PostStatus == UploadTaskStatus.Error && e.UploadTask.RetryCount >= kMaxRetryCount)
+            _events.FileEventsStream.Where((e) => e.PostStatus == UploadTaskStatus.ErrorWaitForRetry && e.UploadTask.RetryCount >= kMaxRetryCount)
                 .SubscribeOn(System.Reactive.Concurrency.Scheduler.Default)
                 .Subscribe((e) =>
                 {
@@ -82,7 +82,7 @@ namespace GarmeBex
                     _events.Error(e.UploadTask.TaskId, true, "RetryError", "Reached max number of retries").Wait();
                 });
             // some error!
-            _events.FileEventsStream.Where((e) => e.PostStatus == UploadTaskStatus.Error && !e.UploadTask.ErrorTimeStamp.HasValue)
+            _events.FileEventsStream.Where((e) => e.PostStatus == UploadTaskStatus.ErrorWaitForRetry && !e.UploadTask.ErrorTimeStamp.HasValue)
                 .SubscribeOn(System.Reactive.Concurrency.Scheduler.Default)
                 .Subscribe((e) =>
                 {
@@ -90,7 +90,7 @@ namespace GarmeBex
                     _events.Error(e.UploadTask.TaskId, true, "ProgrammError", "Empty error timestamp").Wait();
                 });
             // files retry
-            _events.FileEventsStream.Where((e) => e.PostStatus == UploadTaskStatus.Error && e.UploadTask.RetryCount < kMaxRetryCount)
+            _events.FileEventsStream.Where((e) => e.PostStatus == UploadTaskStatus.ErrorWaitForRetry && e.UploadTask.RetryCount < kMaxRetryCount)
                 .ObserveOn(System.Reactive.Concurrency.Scheduler.Default)
                 .Delay((e) => Observable.Timer(TimeSpan.FromSeconds(kRetryDelaysSec[e.UploadTask.RetryCount > kRetryDelaysSec.Length - 1 ? kRetryDelaysSec.Length - 1 : e.UploadTask.RetryCount])))
                 .SubscribeOn(System.Reactive.Concurrency.Scheduler.Default)
@@ -103,7 +103,7 @@ namespace GarmeBex
                         e.UploadTask.RetryCount,
                         kMaxRetryCount);
                     var updatedTask = await _events.GetTask(e.UploadTask.TaskId);
-                    if (updatedTask.Status != UploadTaskStatus.Error)
+                    if (updatedTask.Status != UploadTaskStatus.ErrorWaitForRetry)
                     {
                         // retry cancelled or modified by user
                         return;
@@ -114,7 +114,7 @@ namespace GarmeBex
                         // reload task from database
                         await HandleReadyToSaveLink(updatedTask);
                     }
-                    else if (updatedTask.FileEvents.Where(t => t.PostStatus == UploadTaskStatus.Loaded).Count() > 0 && e.UploadTask.SaveOptions == SaveOptions.ReceiveFile)
+                    else if (updatedTask.FileEvents.Where(t => t.PostStatus == UploadTaskStatus.Completed).Count() > 0 && e.UploadTask.SaveOptions == SaveOptions.StoreAndSave)
                     {
                         // do not retry file loading with SaveOptions.requestProcessing
                         await HandleReadyToDownloadTask(updatedTask);
@@ -126,18 +126,18 @@ namespace GarmeBex
                     }
                 });
             // files uploaded and deleted
-            _events.FileEventsStream.Where((e) => e.PostStatus == UploadTaskStatus.Loaded && (e.UploadTask.DeleteAfterUpload || e.UploadTask.NeedToCopy))
+            _events.FileEventsStream.Where((e) => e.PostStatus == UploadTaskStatus.Completed && (e.UploadTask.DeleteAfterUpload || e.UploadTask.NeedToCopy))
                 .Subscribe((e) => DeleteTempFiles(e.UploadTask));
-            _events.FileEventsStream.Where((e) => e.PostStatus == UploadTaskStatus.Loaded && (e.UploadTask.SaveOptions == SaveOptions.ReceiveFile && !string.IsNullOrEmpty(e.UploadTask.SaveUrl)))
+            _events.FileEventsStream.Where((e) => e.PostStatus == UploadTaskStatus.Completed && (e.UploadTask.SaveOptions == SaveOptions.StoreAndSave && !string.IsNullOrEmpty(e.UploadTask.SaveUrl)))
                 .Delay((e) => Observable.Timer(TimeSpan.FromSeconds(e.UploadTask.SaveFileDelaySec)))
                 .Subscribe(async (e) => await HandleReadyToDownloadTask(e.UploadTask));
             // files loaded, jobs pending
-            _events.JobsStream.Where((j) => j.Status == JobStatus.Pending)
+            _events.JobsStream.Where((j) => j.Status == JobStatus.Queued)
                 .ObserveOn(System.Reactive.Concurrency.Scheduler.Default)
                 .Delay((j) => Observable.Timer(j.LastTimeStamp + j.RequestAfter))
                 .Subscribe((j) => { HandlePendingJob(j); });
             // received error, wait and retry
-            _events.JobsStream.Where((j) => j.Status == JobStatus.Error && j.UploadTask.RetryCount < kMaxRetryCount)
+            _events.JobsStream.Where((j) => j.Status == JobStatus.WaitingForRetry && j.UploadTask.RetryCount < kMaxRetryCount)
                 .ObserveOn(System.Reactive.Concurrency.Scheduler.Default)
                 .Delay((j) => Observable.Timer(TimeSpan.FromSeconds(kRetryDelaysSec[j.RetryCount > kRetryDelaysSec.Length - 1 ? kRetryDelaysSec.Length - 1 : j.RetryCount])))
                 .Subscribe((j) =>
@@ -145,7 +145,7 @@ namespace GarmeBex
                     HandlePendingJob(j);
                 });
             // received fatal error, log
-            _events.JobsStream.Where((j) => j.Status == JobStatus.Failed && j.UploadTask.SaveLink)
+            _events.JobsStream.Where((j) => j.Status == JobStatus.Error && j.UploadTask.SaveLink)
                 .ObserveOn(System.Reactive.Concurrency.Scheduler.Default)
                 .Subscribe((j) => HandleJobFatalError(j));
             // link pending
@@ -215,7 +215,7 @@ namespace GarmeBex
                 try
                 {
                     var task = job.UploadTask;
-                    if (task.Status == UploadTaskStatus.Canceled)
+                    if (task.Status == UploadTaskStatus.Cancelled)
                     {
                         _logger.LogInformation("Job " + job.JobId + " request stopped: task is canceled...");
                         return;
@@ -283,7 +283,7 @@ namespace GarmeBex
 
         private void command_CancelUploadFileTask(int taskId)
         {
-            _events.ReportFileStatus(taskId, UploadTaskStatus.Canceled).ContinueWith((result) =>
+            _events.ReportFileStatus(taskId, UploadTaskStatus.Cancelled).ContinueWith((result) =>
                 {
                     if (!result.Result)
                     {
@@ -312,9 +312,9 @@ namespace GarmeBex
 
                 var task = result.Result;
 
-                if (task.Status == UploadTaskStatus.Canceled || task.Status == UploadTaskStatus.FatalError)
+                if (task.Status == UploadTaskStatus.Cancelled || task.Status == UploadTaskStatus.Error)
                 {
-                    _events.ReportFileStatus(task.TaskId, UploadTaskStatus.ReadyToUpload, task.TempFilePath, CalculateCRC(task.TempFilePath), CalculateFileSize(task.TempFilePath));
+                    _events.ReportFileStatus(task.TaskId, UploadTaskStatus.Prepared, task.TempFilePath, CalculateCRC(task.TempFilePath), CalculateFileSize(task.TempFilePath));
                 }
             });
         }
@@ -333,11 +333,11 @@ namespace GarmeBex
         private void command_UploadFile(UploadCommandParam param)
         {
             // correct save options
-            if (param.SaveOption == SaveOptions.None && !string.IsNullOrEmpty(_config.CurrentConfig.DefaultSavePath))
+            if (param.SaveOption == SaveOptions.NoSave && !string.IsNullOrEmpty(_config.CurrentConfig.DefaultSavePath))
             {
                 param.SaveOption = _config.CurrentConfig.DefaultSaveOption;
             }
-            if (param.SaveOption != SaveOptions.None && string.IsNullOrEmpty(param.SavePath))
+            if (param.SaveOption != SaveOptions.NoSave && string.IsNullOrEmpty(param.SavePath))
             {
                 if (!string.IsNullOrEmpty(_config.CurrentConfig.DefaultSavePath))
                 {
@@ -345,7 +345,7 @@ namespace GarmeBex
                 }
                 else
                 {
-                    param.SaveOption = SaveOptions.None;
+                    param.SaveOption = SaveOptions.NoSave;
                 }
             }
             if (param.SaveLink)
@@ -379,7 +379,7 @@ namespace GarmeBex
                             _command.HttpAnswerStream.OnNext(new HttpAnswerParam()
                             {
                                 Id = param.Id,
-                                Answer = getDownloadPath() + "\\" + savedFileName
+                                Answer = Path.Combine(getDownloadPath(), savedFileName)
                             });
                         }
                         else
@@ -560,7 +560,7 @@ namespace GarmeBex
                     {
                         await FileOperation(async () =>
                             {
-                                return await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.ReadyToUpload,
+                                return await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.Prepared,
                                     task.OriginalFilePath, CalculateCRC(task.OriginalFilePath), CalculateFileSize(task.OriginalFilePath));
                             }
                         );
@@ -580,7 +580,7 @@ namespace GarmeBex
             CancellationTokenSource combinedTokenSource = null;
             try
             {
-                var prop = await _events.ReportFileStatus(taskId, UploadTaskStatus.StartCopy);
+                var prop = await _events.ReportFileStatus(taskId, UploadTaskStatus.InProgress);
 
                 if (!prop)
                 {
@@ -609,7 +609,7 @@ namespace GarmeBex
 
                     _logger.LogInformation("Task {id} file: {filename} FINISHED to copy to {tmp}", taskId, from, to);
 
-                    await _events.ReportFileStatus(taskId, UploadTaskStatus.ReadyToUpload, to, CalculateCRC(to), CalculateFileSize(to));
+                    await _events.ReportFileStatus(taskId, UploadTaskStatus.Prepared, to, CalculateCRC(to), CalculateFileSize(to));
                 });
             }
             catch (OperationCanceledException)
@@ -639,7 +639,7 @@ namespace GarmeBex
         private async Task HandleReadyToUploadTask(UploadTask task)
         {
             _logger.LogInformation("Queue task to upload: {filename} task id: {id}", task.TempFilePath, task.TaskId);
-            var prop = await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.PendingUpload);
+            var prop = await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.UploadQueued);
 
             if (!prop)
             {
@@ -666,7 +666,7 @@ namespace GarmeBex
                     var combinedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(token, tokenSource.Token);
                     cancelationTokens_.TryUpdate(task.TaskId, combinedTokenSource, tokenSource);
 
-                    var prop2 = await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.StartUpload);
+                    var prop2 = await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.SendingToCloud);
                     if (!prop2)
                     {
                         // task already canceled, do not start upload
@@ -683,7 +683,7 @@ namespace GarmeBex
 
                     _logger.LogInformation($"Request finished: {result.StatusCode}");
 
-                    if (result.StatusCode == HttpStatusCode.OK && task.SaveOptions == SaveOptions.SaveFile)
+                    if (result.StatusCode == HttpStatusCode.OK && task.SaveOptions == SaveOptions.SaveOnly)
                     {
                         var path = await FileOperation(async () =>
                         {
@@ -699,7 +699,7 @@ namespace GarmeBex
                         if (!string.IsNullOrEmpty(path))
                         {
                             // estimation receive
-                            await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.Loaded, path);
+                            await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.Completed, path);
                         }
                     }
                     else if (result.StatusCode == HttpStatusCode.Created)
@@ -725,18 +725,18 @@ namespace GarmeBex
                                     await _events.ReportJob(task.TaskId, info);
                                 }
                             }
-                            if (task.SaveOptions == SaveOptions.ReceiveFile && res.downloadFileInfo != null)
+                            if (task.SaveOptions == SaveOptions.StoreAndSave && res.downloadFileInfo != null)
                             {
-                                await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.Loaded, res.downloadFileInfo);
+                                await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.Completed, res.downloadFileInfo);
                             }
                             else
                             {
-                                await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.Loaded);
+                                await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.Completed);
                             }
                         }
                         else
                         {
-                            await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.Loaded);
+                            await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.Completed);
                         }
                     }
                     else if (result.StatusCode == 0 || result.StatusCode >= HttpStatusCode.InternalServerError)
@@ -753,7 +753,7 @@ namespace GarmeBex
                 catch (OperationCanceledException e)
                 {
                     var task2 = await _events.GetTask(task.TaskId);
-                    if (task2.Status != UploadTaskStatus.Canceled)
+                    if (task2.Status != UploadTaskStatus.Cancelled)
                     {
                         var message = e.InnerException != null ? e.InnerException.ToString() : "OperationCanceledException";
                         await _events.Error(task.TaskId, false, "TransferError", message, 0);
@@ -782,7 +782,7 @@ namespace GarmeBex
         private async Task HandleReadyToSaveLink(UploadTask task)
         {
             _logger.LogInformation($"Queue link to download: {task.Links.FirstOrDefault().Href} task id: {task.TaskId}");
-            var prop = await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.PendingDownload);
+            var prop = await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.CloudUploaded);
 
             if (!prop)
             {
@@ -794,7 +794,7 @@ namespace GarmeBex
             {
                 try
                 {
-                    var prop2 = await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.StartDownload);
+                    var prop2 = await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.CloudDownloaded);
                     if (!prop2)
                     {
                         // task already canceled, do not start upload
@@ -838,7 +838,7 @@ namespace GarmeBex
                 catch (OperationCanceledException e)
                 {
                     var task2 = await _events.GetTask(task.TaskId);
-                    if (task2.Status != UploadTaskStatus.Canceled)
+                    if (task2.Status != UploadTaskStatus.Cancelled)
                     {
                         var message = e.InnerException != null ? e.InnerException.ToString() : "OperationCanceledException";
                         await _events.Error(task.TaskId, false, "TransferError", message);
@@ -867,7 +867,7 @@ namespace GarmeBex
         private async Task HandleReadyToDownloadTask(UploadTask task)
         {
             _logger.LogInformation($"Queue task to download: {task.SaveFileName} task id: {task.TaskId}");
-            var prop = await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.PendingDownload);
+            var prop = await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.CloudUploaded);
 
             if (!prop)
             {
@@ -879,7 +879,7 @@ namespace GarmeBex
             {
                 try
                 {
-                    var prop2 = await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.StartDownload);
+                    var prop2 = await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.CloudDownloaded);
                     if (!prop2)
                     {
                         // task already canceled, do not start upload
@@ -922,7 +922,7 @@ namespace GarmeBex
                 {
                     _logger.LogInformation("Task canceled: {taskid} {filePath}", task.TaskId, task.TempFilePath);
                     var task2 = await _events.GetTask(task.TaskId);
-                    if (task2.Status != UploadTaskStatus.Canceled)
+                    if (task2.Status != UploadTaskStatus.Cancelled)
                     {
                         var message = e.InnerException != null ? e.InnerException.ToString() : "OperationCanceledException";
                         await _events.Error(task.TaskId, false, "TransferError", message);
@@ -965,22 +965,22 @@ namespace GarmeBex
 
             var contentType = responseMessage.Content.Headers.GetValues("Content-Type").First();
 
-            var fullPath = path + "\\" + resultFileName;
+            var fullPath = Path.Combine(path, resultFileName);
             var name = Path.GetFileNameWithoutExtension(resultFileName);
             var ext = Path.GetExtension(fullPath);
             if (contentType == "image/png")
             {
                 resultFileName = name + ".png";
-                fullPath = path + "\\" + resultFileName;
+                fullPath = Path.Combine(path, resultFileName);
                 ext = ".png";
             }
             var num = 1;
             while (File.Exists(fullPath))
             {
-                fullPath = $"{path}\\{name}-{num++}{ext}";
+                fullPath = Path.Combine(path, $"{name}-{num++}{ext}");
             }
             resultFileName = Path.GetFileName(fullPath);
-            var tempFileName = path + "\\" + Guid.NewGuid();
+            var tempFileName = Path.Combine(path, Guid.NewGuid().ToString());
             try
             {
                 using (var fs = new FileStream(tempFileName, FileMode.CreateNew))
@@ -1081,7 +1081,7 @@ namespace GarmeBex
             client.BaseAddress = new Uri(_config.CurrentConfig.EndPointBase);
 
             var path = "api/upload";
-            if (task.SaveOptions == SaveOptions.SaveFile)
+            if (task.SaveOptions == SaveOptions.SaveOnly)
             {
                 path = "api/process";
             }
@@ -1091,7 +1091,7 @@ namespace GarmeBex
             }
 
             var request = new HttpRequestMessage(HttpMethod.Post, path);
-            if (task.SaveOptions != SaveOptions.SaveFile && task.UploadType != UploadType.Estimate)
+            if (task.SaveOptions != SaveOptions.SaveOnly && task.UploadType != UploadType.Estimate)
             {
                 request.Headers.Add("Accept", "application/json");
                 request.Headers.Add("crc32", task.crc32);
@@ -1120,7 +1120,7 @@ namespace GarmeBex
 
             }
 
-            if (task.SaveOptions == SaveOptions.ReceiveFile)
+            if (task.SaveOptions == SaveOptions.StoreAndSave)
             {
                 form.Add(
                     new StringContent("store",

@@ -5,7 +5,6 @@ using Microsoft.Extensions.Primitives;
 using System.Collections.Generic;
 using System.IO;
 using System.Reactive.Subjects;
-using CutwiseAgentCommon.Service;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -8,8 +8,6 @@
 using Hardcodet.Wpf.TaskbarNotification;
 using Microsoft.Shell;
 using Microsoft.Toolkit.Uwp.Notifications;
-using MisaZa.Monitor;
-using MisaZa.Repositories;
 using MisaZa.Services;
 using MisaZa.Utils;
 using System;
@@ -18,6 +16,7 @@ using System.Windows;
 using MisaZa.Commands;
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 using System.Windows.Controls;
 using Forms = System.Windows.Forms;
 
@@ -81,6 +80,20 @@ namespace MisaZa
 
         void SetupExceptionHandling()
         {
+            AppDomain.CurrentDomain.UnhandledException += (s, e) =>
+                LogUnhandledException((Exception)e.ExceptionObject, "AppDomain.CurrentDomain.UnhandledException");
+
+            DispatcherUnhandledException += (s, e) =>
+            {
+                LogUnhandledException(e.Exception, "Application.DispatcherUnhandledException");
+                e.Handled = true;
+            };
+
+            TaskScheduler.UnobservedTaskException += (s, e) =>
+            {
+                LogUnhandledException(e.Exception, "TaskScheduler.UnobservedTaskException");
+                e.SetObserved();
+            };
         }
 
         void LogUnhandledException(Exception exception, string source)

@@ -20,15 +20,10 @@ using MahApps.Metro.Controls.Dialogs;
 using MisaZa.Interactions;
 using MisaZa.Services;
 using MisaZa.Commands;
-using MisaZa.ViewModels.FileEventsView;
 using System.Reflection;
 using Microsoft.WindowsAPICodePack.Shell;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using System.Reactive.Linq;
-using MisaZa.ViewModels.TasksView;
-using MisaZa.Data;
-using GarmeBexAgentClient.API;
-using GarmeBexAgentClient.QueryStructures;
 
 namespace MisaZa
 {
@@ -55,6 +50,17 @@ namespace MisaZa
         {
             InitializeComponent();
             SettingsMenu.SelectedItem = null;
+
+            // The view model, set as DataContext in the XAML, takes the window's events. A click
+            // leaves the settings only when it falls outside the open flyouts.
+            var viewModel = (MainWindowViewModel)DataContext;
+            FilesDropped += (sender, e) => viewModel.OnFilesDropped(sender, (FilesDropEventArgs)e);
+            SelectTask += (sender, e) => viewModel.SelectTask(sender, (SelectTaskEventArgs)e);
+            SettingsToBeClosed += (sender, e) =>
+            {
+                if (viewModel.OpenSettings && !flyoutsControl.IsMouseOver)
+                    viewModel.SettingsExit.Execute(null);
+            };
 
 
 
@@ -126,13 +132,13 @@ namespace MisaZa
         /// The three pickers block on ShowDialog and output null when the user cancels, so callers
         /// must treat null as no selection.
         /// </summary>
-        void HandleFolderPrompt(InteractionContext<string, string> context)
+        void HandleFolderPrompt(IInteractionContext<string, string> context)
         {
             var dialog = new CommonOpenFileDialog() { IsFolderPicker = true, Title = context.Input };
             context.SetOutput(dialog.ShowDialog() == CommonFileDialogResult.Ok ? dialog.FileName : null);
         }
 
-        void HandleFilesPrompt(InteractionContext<string, string[]> context)
+        void HandleFilesPrompt(IInteractionContext<string, string[]> context)
         {
             var dialog = new CommonOpenFileDialog() { Multiselect = true, Title = context.Input };
             context.SetOutput(dialog.ShowDialog() == CommonFileDialogResult.Ok ? dialog.FileNames.ToArray() : null);
@@ -141,7 +147,7 @@ namespace MisaZa
         /// <summary>
         /// Only the first tuple item, used as the title, is read; the second is ignored.
         /// </summary>
-        void HandleFilePrompt(InteractionContext<(string, string), string> context)
+        void HandleFilePrompt(IInteractionContext<(string, string), string> context)
         {
             var dialog = new CommonOpenFileDialog() { Title = context.Input.Item1 };
             context.SetOutput(dialog.ShowDialog() == CommonFileDialogResult.Ok ? dialog.FileName : null);

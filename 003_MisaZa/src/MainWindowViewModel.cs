@@ -17,7 +17,7 @@ using System.Windows;
 using System.Windows.Input;
 using CutwiseAgentClient;
 using CutwiseAgentCommon.Models;
-using CutwiseAgentCommon.Models.MetaDataPresets;
+using static CutwiseAgentCommon.Models.MetaDataPresets;
 using DynamicData;
 using DynamicData.Binding;
 using MahApps.Metro.Controls.Dialogs;
@@ -293,8 +293,8 @@ namespace MisaZa
 			SettingsViewModel = container.Resolve<SettingsViewModel>();
 
 			// Commands
-			CancelUploadCommand = new RelayCommandAsync(() => CancelUploadFiles(this.TasksViewModel.SelectedTasks.Cast<UploadTask>().ToList()), o => this.TasksViewModel.SelectedTasks != null && this.TasksViewModel.SelectedTasks.Cast<UploadTask>().ToList().Any(t => t.Status < UploadTaskStatus.Canceling) || this.TasksViewModel.SelectedTask != null && this.TasksViewModel.SelectedTask.Status < UploadTaskStatus.Canceling);
-			ReplayUploadCommand = new RelayCommandAsync(() => ReplayUploadFiles(this.TasksViewModel.SelectedTasks.Cast<UploadTask>().ToList()), o => this.TasksViewModel.SelectedTask != null && (this.TasksViewModel.SelectedTask.Status == UploadTaskStatus.Canceled || this.TasksViewModel.SelectedTask.Status == UploadTaskStatus.Error));
+			CancelUploadCommand = new RelayCommandAsync(() => CancelUploadFiles(this.TasksViewModel.SelectedTasks.Cast<UploadTask>().ToList()), o => this.TasksViewModel.SelectedTasks != null && this.TasksViewModel.SelectedTasks.Cast<UploadTask>().ToList().Any(t => t.Status < UploadTaskStatus.Completed) || this.TasksViewModel.SelectedTask != null && this.TasksViewModel.SelectedTask.Status < UploadTaskStatus.Completed);
+			ReplayUploadCommand = new RelayCommandAsync(() => ReplayUploadFiles(this.TasksViewModel.SelectedTasks.Cast<UploadTask>().ToList()), o => this.TasksViewModel.SelectedTask != null && (this.TasksViewModel.SelectedTask.Status == UploadTaskStatus.Cancelled || this.TasksViewModel.SelectedTask.Status == UploadTaskStatus.Error));
 			RevealInExplorer = new RelayCommand(o =>
 			{
 				if(System.IO.File.Exists(this.TasksViewModel.SelectedTask.TempFilePath))
@@ -349,6 +349,7 @@ namespace MisaZa
 			IDisposable filterSearchToFileEvent = TasksViewModel.WhenValueChanged(vm => vm.SearchString, notifyOnInitialValue: true).BindTo(FileEventsViewModel, vm => vm.SearchString);
 			IDisposable filterStatusToFileEvent = TasksViewModel.WhenValueChanged(vm => vm.StatusFilteringMode, notifyOnInitialValue: true).BindTo(FileEventsViewModel, vm => vm.StatusFilteringMode);
 			IDisposable filterDateToFileEvent = TasksViewModel.WhenValueChanged(vm => vm.DateFilteringRange, notifyOnInitialValue: true).BindTo(FileEventsViewModel, vm => vm.DateFilteringRange);
+			IDisposable filterTagToTasks = this.WhenValueChanged(vm => vm.SelectedTag, notifyOnInitialValue: true).BindTo(TasksViewModel, vm => vm.SelectedTag);
 
 			agentConfig_.Config
 				.Select(config => config.ShowEstimations)
@@ -364,7 +365,7 @@ namespace MisaZa
 
 			var tagsChange = taskRepository_.Tags.Connect().ObserveOnDispatcher().Bind(out tags_).Subscribe();
 
-			_cleanup = new CompositeDisposable(filterSearchToFileEvent, filterStatusToFileEvent, filterDateToFileEvent, updateLastFileEvent, tagsChange);
+			_cleanup = new CompositeDisposable(filterSearchToFileEvent, filterStatusToFileEvent, filterDateToFileEvent, filterTagToTasks, updateLastFileEvent, tagsChange);
 
 			SettingsExit = new RelayCommandAsync(() => OnSettingsExit(), o => true);
 		}

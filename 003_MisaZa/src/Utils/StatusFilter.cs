@@ -36,56 +36,56 @@ public class StatusFilter: BaseFilter
         
         filters.Add(new StatusFilter()
         {
-            UploadTaskCondition = p => p.Status != TaskStatus.processed && p.Status != TaskStatus.fatal && p.Status != TaskStatus.canceled && p.Status != TaskStatus.saved && p.Status != TaskStatus.completed,
-            FileEventCondition = p => p.PostStatus != TaskStatus.processed && p.PostStatus != TaskStatus.fatal && p.PostStatus != TaskStatus.saved && p.PostStatus != TaskStatus.completed,
+            UploadTaskCondition = p => p.Status != UploadTaskStatus.Completed && p.Status != UploadTaskStatus.Error && p.Status != UploadTaskStatus.Cancelled && p.Status != UploadTaskStatus.Downloaded && p.Status != UploadTaskStatus.Done,
+            FileEventCondition = p => p.PostStatus != UploadTaskStatus.Completed && p.PostStatus != UploadTaskStatus.Error && p.PostStatus != UploadTaskStatus.Downloaded && p.PostStatus != UploadTaskStatus.Done,
             Name = "In progress",
             Mode = StatusFilteringMode.InProgress
         });
         
         filters.Add(new StatusFilter()
         {
-            UploadTaskCondition = p => p.Status == TaskStatus.processed || p.Status == TaskStatus.saved || p.Status == TaskStatus.completed,
-            FileEventCondition = p => p.PostStatus == TaskStatus.processed || p.PostStatus == TaskStatus.fatal || p.PostStatus == TaskStatus.saved || p.PostStatus == TaskStatus.completed,
+            UploadTaskCondition = p => p.Status == UploadTaskStatus.Completed || p.Status == UploadTaskStatus.Downloaded || p.Status == UploadTaskStatus.Done,
+            FileEventCondition = p => p.PostStatus == UploadTaskStatus.Completed || p.PostStatus == UploadTaskStatus.Error || p.PostStatus == UploadTaskStatus.Downloaded || p.PostStatus == UploadTaskStatus.Done,
             Name = "Processed",
             Mode = StatusFilteringMode.Finished
         });
         
         filters.Add(new StatusFilter()
         {
-            UploadTaskCondition = p => p.Status == TaskStatus.processed || p.Status == TaskStatus.completed,
-            FileEventCondition = p => p.PostStatus == TaskStatus.processed || p.PostStatus == TaskStatus.completed,
+            UploadTaskCondition = p => p.Status == UploadTaskStatus.Completed || p.Status == UploadTaskStatus.Done,
+            FileEventCondition = p => p.PostStatus == UploadTaskStatus.Completed || p.PostStatus == UploadTaskStatus.Done,
             Name = "Completed",
             Mode = StatusFilteringMode.Completed
         });
         
         filters.Add(new StatusFilter()
         {
-            UploadTaskCondition = p => p.Status == TaskStatus.saved || p.Status == TaskStatus.completed,
-            FileEventCondition = p => p.PostStatus == TaskStatus.processed || p.PostStatus == TaskStatus.completed,
+            UploadTaskCondition = p => p.Status == UploadTaskStatus.Downloaded || p.Status == UploadTaskStatus.Done,
+            FileEventCondition = p => p.PostStatus == UploadTaskStatus.Completed || p.PostStatus == UploadTaskStatus.Done,
             Name = "Saved",
             Mode = StatusFilteringMode.Saved
         });
         
         filters.Add(new StatusFilter()
         {
-            UploadTaskCondition = p => p.Status == TaskStatus.fatal,
-            FileEventCondition = p => p.PostStatus == TaskStatus.fatal,
+            UploadTaskCondition = p => p.Status == UploadTaskStatus.Error,
+            FileEventCondition = p => p.PostStatus == UploadTaskStatus.Error,
             Name = "Fatal error",
             Mode = StatusFilteringMode.FatalError
         });
         
         filters.Add(new StatusFilter()
         {
-            UploadTaskCondition = p => p.Status == TaskStatus.error,
-            FileEventCondition = p => p.PostStatus == TaskStatus.error,
+            UploadTaskCondition = p => p.Status == UploadTaskStatus.ErrorWaitForRetry,
+            FileEventCondition = p => p.PostStatus == UploadTaskStatus.ErrorWaitForRetry,
             Name = "Error",
             Mode = StatusFilteringMode.Error
         });
         
         filters.Add(new StatusFilter()
         {
-            UploadTaskCondition = p => p.Status == TaskStatus.canceled,
-            FileEventCondition = p => p.PostStatus == TaskStatus.canceled,
+            UploadTaskCondition = p => p.Status == UploadTaskStatus.Cancelled,
+            FileEventCondition = p => p.PostStatus == UploadTaskStatus.Cancelled,
             Name = "Canceled",
             Mode = StatusFilteringMode.Canceled
         });

@@ -12,7 +12,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using MisaZa.Utils;
 using PropertyChanged;
-using static MisaZa.Utils.ExtensionMethods;
 using MahApps.Metro.Controls;
 using ReactiveUI;
 using System.Reactive.Disposables;

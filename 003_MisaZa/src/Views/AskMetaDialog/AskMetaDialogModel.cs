@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Windows.Input;
-using CutwiseAgentCommon.Models.MetaDataPresets;
+using static CutwiseAgentCommon.Models.MetaDataPresets;
 using DynamicData.Binding;
 using ReactiveUI.Fody.Helpers;
 using MisaZa.Commands;

@@ -10,7 +10,7 @@ namespace MisaZa.Views.FileEventsView
         {
             InitializeComponent();
             
-            FileEventsTable.Items.CollectionChanged += FileEventsView_CollectionChanged;
+            ((INotifyCollectionChanged)FileEventsTable.Items).CollectionChanged += FileEventsView_CollectionChanged;
         }
 
         private void FileEventsView_CollectionChanged(

@@ -19,14 +19,11 @@ using Unity;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using MahApps.Metro.Controls.Dialogs;
-using CutwiseAgentCommon.Extensions;
-using CutwiseAgentCommon.Models.MetaDataPresets;
-using CutwiseAgentCommon.Models.FolderMonitorConfig;
+using static CutwiseAgentCommon.Models.MetaDataPresets;
+using static CutwiseAgentCommon.Models.FolderMonitorConfig;
 using CutwiseAgentCommon.Models;
-using MisaZa.Service;
 using MisaZa.Services;
 using MisaZa.Views.AskMetaDialog;
-using MisaZa.Views.AskUseDefaultPresetDialog;
 using MisaZa.Interactions;
 using System.Reactive.Subjects;
 

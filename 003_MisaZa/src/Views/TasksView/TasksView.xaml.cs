@@ -3,11 +3,9 @@
  * from TasksTable's item collection, which fire on additions, removals and on re-sorting or
  * refiltering of the view.
  */
-using Draravo.Common.Settings;
 using CutwiseAgentClient;
 using MahApps.Metro.Controls.Dialogs;
 using MisaZa.Utils;
-using MisaZa.ViewModels;
 using MisaZa.Views.TaskView;
 using System.Collections.Specialized;
 using System.Reactive.Linq;
@@ -34,6 +32,12 @@ namespace MisaZa.Views.TasksView
 
         private void TasksView_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
+        }
+
+        private void TasksTable_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            // SelectedItems is not bindable; the view model keeps the grid's live list.
+            ((TasksViewModel)TasksTable.DataContext).SelectedTasks = TasksTable.SelectedItems;
         }
     }
 }

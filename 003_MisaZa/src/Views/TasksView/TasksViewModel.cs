@@ -174,8 +174,8 @@ namespace MisaZa.Views.TasksView
             // finished downloads, else a temp file that still exists, else the original path.
             TaskAction = new RelayCommand(o =>
             {
-                if (SelectedTask.Status == UploadTaskStatus.DOWNLOADED ||
-                   SelectedTask.Status == UploadTaskStatus.DOWNLOADED_FROM_DEVICE)
+                if (SelectedTask.Status == UploadTaskStatus.Downloaded ||
+                   SelectedTask.Status == UploadTaskStatus.Done)
                 {
                     ShellUtils.RevealInExplorer(SelectedTask.SaveFilePath + @"\" + SelectedTask.SaveFileName);
                     return;

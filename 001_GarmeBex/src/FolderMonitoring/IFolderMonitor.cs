@@ -1,0 +1,9 @@
+using System.Threading;
+
+namespace GarmeBex.FolderMonitoring
+{
+    public interface IFolderMonitor
+    {
+        void Start(CancellationToken token);
+    }
+}
