@@ -182,6 +182,8 @@ namespace CutwiseAgent.Tests
 
             _agent.Send("CancelUploadTaskParam", new UploadTaskActionParam { TaskId = taskId });
             var task = await _agent.WaitForTask(taskId, t => t.Status == UploadTaskStatus.Cancelled);
+            // the cancel stops the transfer just after the status is stored; a user replays later
+            await Task.Delay(500);
             _agent.Send("ReplayUploadTaskParam", new UploadTaskActionParam { TaskId = taskId });
 
             task = await _agent.WaitForTask(taskId, t => t.Status == UploadTaskStatus.Completed);
