@@ -5,6 +5,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
 using System.Threading.Tasks;
@@ -126,6 +127,7 @@ namespace CutwiseAgent.Tests
             Assert.Equal("A", File.ReadAllText(answers["file"].Answer));
             Assert.Equal(Path.Combine(_agent.SaveFolder, "price.txt"), answers["file"].Answer);
             Assert.Equal("Transfer error!", answers["bad"].Error);
+            Assert.DoesNotContain(_agent.Sent, m => m.ConnectionId != "api-client" && (string)m.Message["CommandName"] == "HttpAnswerParam");
         }
 
         [Fact]
@@ -195,6 +197,19 @@ namespace CutwiseAgent.Tests
             Assert.Contains("Request POST \"api/estimate\"", ReadShared(Path.Combine(DataFolder, "GarmeBexHttp.log")));
             Assert.Contains("Response 200", ReadShared(Path.Combine(DataFolder, "GarmeBexHttp.log")));
             Assert.DoesNotContain("Request POST", ReadShared(Path.Combine(DataFolder, "GarmeBex.log")));
+        }
+
+        [Fact]
+        public void UploadClientsGoThroughTheNetBoxProxy()
+        {
+            using var host = GarmeBex.Program.CreateHostBuilder(new[] { "--NetBox:IP=127.0.0.1", "--NetBox:Port=3128" }).Build();
+            foreach (var client in new[] { "upload_api", "upload_api_auth" })
+            {
+                var handler = host.Services.GetRequiredService<IHttpMessageHandlerFactory>().CreateHandler(client);
+                while (handler is DelegatingHandler delegating)
+                    handler = delegating.InnerHandler;
+                Assert.Equal(new Uri("http://127.0.0.1:3128/"), ((HttpClientHandler)handler).Proxy.GetProxy(new Uri(_agent.ServerUrl)));
+            }
         }
 
         [Fact]

@@ -4,6 +4,7 @@
  * presets whose pattern matches its name (a later preset wins, as in the client apps). Start
  * replaces the watchers of the previous call, so it follows the current settings.
  */
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -46,7 +47,7 @@ namespace GarmeBex.FolderMonitoring
                         _watchers.Add(watcher);
                         _logger.LogInformation("Monitoring folder {path}", folder.Path);
                     }
-                    catch (System.Exception e)
+                    catch (Exception e)
                     {
                         _logger.LogError("Can't monitor folder {path}: {error}", folder.Path, e.Message);
                     }
@@ -69,7 +70,7 @@ namespace GarmeBex.FolderMonitoring
                 {
                     await Task.Delay(500);
                 }
-                catch (System.Exception)
+                catch (Exception)
                 {
                     return;
                 }
