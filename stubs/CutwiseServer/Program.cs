@@ -149,7 +149,6 @@ namespace CutwiseServer
             text.Append("File: ").Append(name).Append('\n');
             text.Append("Size: ").Append(bytes.Length).Append(" bytes\n");
             text.Append("CRC32: ").Append(Crc32Algorithm.Compute(bytes).ToString("X")).Append('\n');
-            text.Append("SHA256: ").Append(Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant()).Append('\n');
             text.Append("Meta:\n");
             if (meta != null)
             {
@@ -296,7 +295,7 @@ namespace CutwiseServer
                 return Results.Json(answer);
             });
 
-            work.MapPost("/process", async (HttpRequest request, HttpResponse response) =>
+            work.MapPost("/process", async (HttpRequest request) =>
             {
                 var (error, _, name, bytes, meta) = await ReadUpload(request, "auto");
                 if (error != null)
@@ -315,10 +314,7 @@ namespace CutwiseServer
                         entry.Write(Encoding.UTF8.GetBytes(meta ?? "{}"));
                     }
                 }
-                var zipName = BaseName(name) + ".zip";
-                var ascii = new string(zipName.Select(c => c < 32 || c > 126 || c == '"' || c == '\\' ? '_' : c).ToArray());
-                response.Headers.ContentDisposition = "attachment; filename=\"" + ascii + "\"" + (ascii == zipName ? "" : "; filename*=UTF-8''" + Uri.EscapeDataString(zipName));
-                return Results.Bytes(memory.ToArray(), "application/zip");
+                return Results.Bytes(memory.ToArray(), "application/zip", BaseName(name) + ".zip");
             });
 
             work.MapPost("/estimate", async (HttpRequest request) =>
