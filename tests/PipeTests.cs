@@ -2,10 +2,15 @@
  * The pipe commands as CommandService receives them from its clients, and what it sends back to
  * whom.
  */
+using System;
 using System.Linq;
+using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
 using System.Text;
 using System.Threading.Tasks;
 using CutwiseAgentCommon.Models;
+using GarmeBex;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace CutwiseAgent.Tests
@@ -37,9 +42,18 @@ namespace CutwiseAgent.Tests
             {
                 var news = _agent.SentTo(client, "UploadFile").Select(m => m["Param"].ToObject<StatusNotify>()).Where(n => n.TaskId == taskId).ToList();
                 Assert.Contains(news, n => n.FileEventId == task.FileEvents.First().EventId && n.FilePath == path);
-                Assert.Contains(news, n => n.Link?.Href == task.Links[0].Href);
+                Assert.Contains(news, n => n.Link?.Href == task.Links[0].Href && n.Link.UploadTask == null);
             }
             Assert.DoesNotContain(_agent.SentTo("other", "UploadFile"), m => (int)m["Param"]["TaskId"] == taskId);
+        }
+
+        [Fact]
+        public async Task AClientIsAnsweredBeforeItsBonjour()
+        {
+            var check = _agent.Host.Services.GetRequiredService<ICutwiseLogin>().UserInfoStream.FirstAsync().ToTask();
+            _agent.Send("LoginCheck", null, "early");
+            await check.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal("alice", (string)_agent.SentTo("early", "CutwiseUserInfo").Single()["Param"]["Username"]);
         }
 
         [Fact]

@@ -44,7 +44,6 @@ namespace CutwiseAgent.Tests
             Assert.Empty(_agent.Db(db => db.Database.GetPendingMigrations().ToList()));
             var log = ReadShared(Path.Combine(DataFolder, "GarmeBex.log"));
             Assert.Contains("Service started!", log);
-            Assert.Contains("Named pipe GarmeBex error", log);
         }
 
         [Fact]
@@ -107,6 +106,21 @@ namespace CutwiseAgent.Tests
             var user = await _agent.Login("alice", "secret");
             Assert.Equal("alice", user.Username);
             Assert.Equal(4, _agent.SentTo("login-client", "CutwiseUserInfo").Count);
+        }
+
+        [Fact]
+        public async Task AFailedLoginLeavesNobodyLoggedIn()
+        {
+            var empty = await _agent.Login("", "");
+            Assert.Equal(-1, empty.Id);
+            Assert.NotNull(empty.Error);
+
+            await _agent.Login("alice", "secret");
+            Assert.Equal(-1, (await _agent.Login("alice", "wrong")).Id);
+            var check = _agent.Host.Services.GetRequiredService<ICutwiseLogin>().UserInfoStream.FirstAsync().ToTask();
+            _agent.Send("LoginCheck", null);
+            Assert.Equal(-1, (await check.WaitAsync(TimeSpan.FromSeconds(10))).Id);
+            await _agent.Login("alice", "secret");
         }
 
         [Fact]

@@ -2,8 +2,8 @@
  * Serves the client apps over the named pipe. A client's message (UTF-8 JSON of an
  * UploaderCommand) becomes a command on the upload streams, a login call or a config save. Answers,
  * user info, the config and task notifications go back as UploaderCommands: an HTTP answer to the
- * client that asked, the rest to every client that said Bonjour, and the news of a task to those
- * that asked for Multicast or whose AppName started it.
+ * client that asked, the rest to every client that has sent a message, and the news of a task to
+ * those that asked for Multicast or whose AppName started it.
  */
 using System;
 using System.Collections.Concurrent;
@@ -65,7 +65,8 @@ namespace GarmeBex
                 new StatusNotify { TaskId = e.UploadTaskId, FileEventId = e.EventId, FilePath = e.UploadTask.OriginalFilePath },
                 client => client.Multicast || client.AppName == e.UploadTask.SourceApplication));
             events.LinksStream.Subscribe(link => Broadcast("UploadFile",
-                new StatusNotify { TaskId = link.UploadTaskId, FilePath = link.UploadTask.OriginalFilePath, Link = link },
+                new StatusNotify { TaskId = link.UploadTaskId, FilePath = link.UploadTask.OriginalFilePath,
+                    Link = new Link { LinkId = link.LinkId, UploadTaskId = link.UploadTaskId, TimeStamp = link.TimeStamp, Name = link.Name, Href = link.Href, Title = link.Title } },
                 client => client.Multicast || client.AppName == link.UploadTask.SourceApplication));
 
             server.Start(lifetime.ApplicationStopping);
@@ -82,6 +83,8 @@ namespace GarmeBex
                 var param = command["Param"];
                 var commandName = (string)command["CommandName"];
                 _logger.LogInformation("Command {command} from {client}", commandName, connectionId);
+                // A connection is a client from its first message on; its Bonjour says who it is.
+                _clients.TryAdd(connectionId, new ClientBonjourParam());
                 switch (commandName)
                 {
                     case "ClientBonjourParam":

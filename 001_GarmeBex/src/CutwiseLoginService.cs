@@ -39,14 +39,25 @@ namespace GarmeBex
             var request = _tokens.GetRequest(TokenClient);
             request.UserName = login;
             request.Password = password;
-            var response = await _tokens.RequestTokenAsync(TokenClient);
-            if (response.IsError)
+            string error;
+            try
             {
-                _logger.LogWarning("Login of {user} failed: {error}", login, response.Error);
-                UserInfoStream.OnNext(new CutwiseUserInfo { Id = -1, Error = response.Error });
-                return;
+                var response = await _tokens.RequestTokenAsync(TokenClient);
+                if (!response.IsError)
+                {
+                    await CheckLogin();
+                    return;
+                }
+                error = response.Error;
             }
-            await CheckLogin();
+            catch (Exception e)
+            {
+                error = e.Message;
+            }
+            // A failed login leaves nobody logged in.
+            _logger.LogWarning("Login of {user} failed: {error}", login, error);
+            await _tokens.DeleteTokenAsync(TokenClient);
+            UserInfoStream.OnNext(new CutwiseUserInfo { Id = -1, Error = error });
         }
 
         public async Task CheckLogin()

@@ -75,12 +75,8 @@ namespace GarmeBex
                 // Do nothing
             }
 
-            // The access rule is applied through a second write handle after the empty file has
-            // been created and closed.
-            using (var stream = File.OpenWrite(databasePath))
-            {
-                stream.SetAccessControl(fileSecurity);
-            }
+            // The access rule is applied by path after the empty file has been created and closed.
+            new FileInfo(databasePath).SetAccessControl(fileSecurity);
         }
 
         /// <summary>

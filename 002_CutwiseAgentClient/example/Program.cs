@@ -1,8 +1,8 @@
 /*
  * Example client of the agent service: connects over the pipe, checks the login (or logs in with
  * --login <user> <password>), uploads the files named on the command line, prints each status
- * notification and link, and exits once every upload has ended. Like the tray app, it reads the
- * status behind a notification from the service's database.
+ * notification and link, and exits once every upload and its jobs have ended. Like the tray app,
+ * it reads the status behind a notification from the service's database.
  *
  *   CutwiseAgentExample [--login <user> <password>] <file>...
  */
@@ -58,29 +58,39 @@ namespace CutwiseAgentExample
             client.OnFileStatusNotify += status =>
             {
                 if (status.Link != null)
-                {
                     Console.WriteLine($"Task {status.TaskId} {status.FilePath}: link {status.Link.Title} {status.Link.Href}");
-                    return;
-                }
-                var taskStatus = ReadStatus(status.FileEventId);
-                Console.WriteLine($"Task {status.TaskId} {status.FilePath}: {taskStatus}");
-                if (EndStatuses.Contains(taskStatus) && pending.TryRemove(status.FilePath, out _) && pending.IsEmpty)
+                else
+                    Console.WriteLine($"Task {status.TaskId} {status.FilePath}: {(UploadTaskStatus)Convert.ToInt32(Query("SELECT PostStatus FROM FileEvents WHERE EventId = $id", status.FileEventId))}");
+                if (TaskEnded(status.TaskId) && pending.TryRemove(status.FilePath, out _) && pending.IsEmpty)
                     exitCode.TrySetResult(0);
             };
             client.Connect();
             return exitCode.Task.Result;
         }
 
-        static UploadTaskStatus ReadStatus(int fileEventId)
+        /// <summary>
+        /// The task has ended and none of its jobs is still queued or waiting for a retry, so its
+        /// links have arrived.
+        /// </summary>
+        static bool TaskEnded(int taskId)
+        {
+            var status = Query("SELECT Status FROM UploadTasks WHERE TaskId = $id", taskId);
+            var pendingJobs = Query("SELECT COUNT(*) FROM Jobs WHERE UploadTaskId = $id AND Status IN ($queued, $retry)", taskId);
+            return status != null && EndStatuses.Contains((UploadTaskStatus)Convert.ToInt32(status)) && Convert.ToInt32(pendingJobs) == 0;
+        }
+
+        static object Query(string sql, int id)
         {
             using (new SingleGlobalInstance(-1))
             using (var connection = new SqliteConnection($"Data Source={DbPath.GetPath()};Mode=ReadOnly"))
             {
                 connection.Open();
                 var command = connection.CreateCommand();
-                command.CommandText = "SELECT PostStatus FROM FileEvents WHERE EventId = $id";
-                command.Parameters.AddWithValue("$id", fileEventId);
-                return (UploadTaskStatus)Convert.ToInt32(command.ExecuteScalar());
+                command.CommandText = sql;
+                command.Parameters.AddWithValue("$id", id);
+                command.Parameters.AddWithValue("$queued", (int)JobStatus.Queued);
+                command.Parameters.AddWithValue("$retry", (int)JobStatus.WaitingForRetry);
+                return command.ExecuteScalar();
             }
         }
     }

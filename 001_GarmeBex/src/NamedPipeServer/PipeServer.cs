@@ -6,6 +6,7 @@
  */
 using System;
 using System.Collections.Concurrent;
+using System.IO;
 using System.IO.Pipes;
 using System.Security.AccessControl;
 using System.Security.Principal;
@@ -43,7 +44,17 @@ namespace GarmeBex.NamedPipeServer
                     {
                         var stream = NamedPipeServerStreamAcl.Create(_pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
                             PipeTransmissionMode.Message, PipeOptions.Asynchronous, 0, 0, security);
-                        await stream.WaitForConnectionAsync(token);
+                        try
+                        {
+                            await stream.WaitForConnectionAsync(token);
+                        }
+                        catch (IOException e)
+                        {
+                            // A client that connects and drops at once; go on accepting.
+                            OnError(e);
+                            stream.Dispose();
+                            continue;
+                        }
                         var connectionId = Guid.NewGuid().ToString();
                         _clients[connectionId] = stream;
                         var reader = new PipeReader(stream, connectionId, _messageHandler, OnDisconnected, OnError);
