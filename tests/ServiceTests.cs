@@ -132,8 +132,9 @@ namespace CutwiseAgent.Tests
             _agent.Send("HttpRequestParam", new HttpRequestParam { Id = "missing", Path = "api/missing" }, "api-client");
             _agent.Send("HttpRequestParam", new HttpRequestParam { Id = "file", Path = _agent.ServerUrl + stored, Download = true }, "api-client");
             _agent.Send("HttpRequestParam", new HttpRequestParam { Id = "bad", Path = "no url", Download = true }, "api-client");
+            _agent.Send("HttpRequestParam", new HttpRequestParam { Id = "down", Path = "http://127.0.0.1:1/api/users/me" }, "api-client");
 
-            for (int i = 0; i < 50 && _agent.SentTo("api-client", "HttpAnswerParam").Count < 4; i++)
+            for (int i = 0; i < 50 && _agent.SentTo("api-client", "HttpAnswerParam").Count < 5; i++)
                 await Task.Delay(200);
             var answers = _agent.SentTo("api-client", "HttpAnswerParam").Select(m => m["Param"].ToObject<HttpAnswerParam>()).ToDictionary(a => a.Id);
             Assert.Contains("\"username\":\"alice\"", answers["me"].Answer);
@@ -141,6 +142,7 @@ namespace CutwiseAgent.Tests
             Assert.Equal("A", File.ReadAllText(answers["file"].Answer));
             Assert.Equal(Path.Combine(_agent.SaveFolder, "price.txt"), answers["file"].Answer);
             Assert.Equal("Transfer error!", answers["bad"].Error);
+            Assert.Equal("Transfer error!", answers["down"].Error);
             Assert.DoesNotContain(_agent.Sent, m => m.ConnectionId != "api-client" && (string)m.Message["CommandName"] == "HttpAnswerParam");
         }
 

@@ -314,7 +314,15 @@ namespace GarmeBex
 
                 if (task.Status == UploadTaskStatus.Cancelled || task.Status == UploadTaskStatus.Error)
                 {
-                    _events.ReportFileStatus(task.TaskId, UploadTaskStatus.Prepared, task.TempFilePath, CalculateCRC(task.TempFilePath), CalculateFileSize(task.TempFilePath));
+                    try
+                    {
+                        _events.ReportFileStatus(task.TaskId, UploadTaskStatus.Prepared, task.TempFilePath, CalculateCRC(task.TempFilePath), CalculateFileSize(task.TempFilePath));
+                    }
+                    catch (Exception ex)
+                    {
+                        _logger.LogError("Task {id} file: {filename} ERROR getting file info: {message}", task.TaskId, task.TempFilePath, ex.Message);
+                        _events.Error(task.TaskId, true, "FileError", ex.Message);
+                    }
                 }
             });
         }
@@ -426,24 +434,37 @@ namespace GarmeBex
 
                 var path = param.Path;
                 var request = new HttpRequestMessage(HttpMethod.Get, path);
-                var result = await client.SendAsync(request, _exitToken);
-                if (result.StatusCode == HttpStatusCode.OK)
+                try
                 {
-                    _logger.LogInformation("HttpRequest {id} {path} OK...", param.Id, client.BaseAddress + "/" + param.Path);
-                    _command.HttpAnswerStream.OnNext(new HttpAnswerParam()
+                    var result = await client.SendAsync(request, _exitToken);
+                    if (result.StatusCode == HttpStatusCode.OK)
                     {
-                        Id = param.Id,
-                        Answer = await result.Content.ReadAsStringAsync(_exitToken)
-                    });
+                        _logger.LogInformation("HttpRequest {id} {path} OK...", param.Id, client.BaseAddress + "/" + param.Path);
+                        _command.HttpAnswerStream.OnNext(new HttpAnswerParam()
+                        {
+                            Id = param.Id,
+                            Answer = await result.Content.ReadAsStringAsync(_exitToken)
+                        });
+                    }
+                    else
+                    {
+                        _logger.LogInformation("HttpRequest {id} {path} FAILED with code {code}", param.Id, client.BaseAddress + "/" + param.Path, result.StatusCode);
+                        _command.HttpAnswerStream.OnNext(new HttpAnswerParam()
+                        {
+                            Id = param.Id,
+                            Answer = "",
+                            Error = "HTTP error: " + result.StatusCode
+                        });
+                    }
                 }
-                else
+                catch (Exception)
                 {
-                    _logger.LogInformation("HttpRequest {id} {path} FAILED with code {code}", param.Id, client.BaseAddress + "/" + param.Path, result.StatusCode);
+                    _logger.LogInformation("HttpRequest {id} {path} TRANSFER ERROR ...", param.Id, param.Path);
                     _command.HttpAnswerStream.OnNext(new HttpAnswerParam()
                     {
                         Id = param.Id,
                         Answer = "",
-                        Error = "HTTP error: " + result.StatusCode
+                        Error = "Transfer error!"
                     });
                 }
 
@@ -506,8 +527,10 @@ namespace GarmeBex
                 return func();
             }
 
-            var hUserToken = new SafeAccessTokenHandle(token);
-            result = WindowsIdentity.RunImpersonated(hUserToken, func);
+            using (var hUserToken = new SafeAccessTokenHandle(token))
+            {
+                result = WindowsIdentity.RunImpersonated(hUserToken, func);
+            }
 
             return result;
         }
@@ -625,6 +648,7 @@ namespace GarmeBex
             finally
             {
                 copyCancelationTokens_.TryRemove(taskId, out var tok);
+                combinedTokenSource?.Dispose();
             };
         }
 

@@ -215,8 +215,9 @@ namespace CutwiseAgentClient
                 }
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                System.Diagnostics.Trace.TraceError("Can't handle the agent's message: {0}", ex);
             }
         }
 

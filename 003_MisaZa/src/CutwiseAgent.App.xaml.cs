@@ -53,10 +53,10 @@ namespace MisaZa
                     }
                     else if (args.Contains("action") && args.Get("action") == "selectTask" && args.Contains("taskId"))
                     {
-                        // Windows[0] is taken to be the MainWindow, and the as-cast yields null if
-                        // some other window is first.
+                        // The first open MainWindow selects the task; with none open, nothing is
+                        // selected.
                         OpenWindowIfNeeded();
-                        (Application.Current.Windows[0] as MainWindow).SelectTaskById(int.Parse(args.Get("taskId")));
+                        Application.Current.Windows.OfType<MainWindow>().FirstOrDefault()?.SelectTaskById(int.Parse(args.Get("taskId")));
                     }
                 });
 

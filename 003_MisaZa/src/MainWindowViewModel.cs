@@ -309,7 +309,7 @@ namespace MisaZa
 			// Select files
 			_selectFiles = ReactiveCommand.CreateFromObservable(
 				() => CommonInteractions.SelectFiles.Handle("Select files for upload"),
-				LoginViewModel.WhenAnyValue(vm => vm.UserInfo).Select(ui => ui != null));
+				LoginViewModel.WhenAnyValue(vm => vm.UserInfo).Select(ui => ui != null && ui.Id >= 0));
 			_selectFiles
 				.Where(files => files != null && files.Length != 0)
 				.Subscribe(async files => await PreUploadFiles(files));
@@ -317,7 +317,7 @@ namespace MisaZa
 			// Select folder
 			_selectFolder = ReactiveCommand.CreateFromObservable(
 				() => CommonInteractions.SelectFolder.Handle("Select folder for upload"),
-				LoginViewModel.WhenAnyValue(vm => vm.UserInfo).Select(ui => ui != null));
+				LoginViewModel.WhenAnyValue(vm => vm.UserInfo).Select(ui => ui != null && ui.Id >= 0));
 			_selectFolder.Where(path => !string.IsNullOrEmpty(path))
 				.Select(folderPath => Directory.GetFiles(folderPath, "*.*", SearchOption.AllDirectories))
 				.Subscribe(async files => await PreUploadFiles(files));
@@ -325,11 +325,8 @@ namespace MisaZa
 			_cutwiseAgentClient = cutwiseAgentClient;
 			_cutwiseAgentClient.OnConnected += cutwiseAgentClient_OnConnected;
 			_cutwiseAgentClient.Connect();
-			_cutwiseAgentClient.OnFileStatusNotify += (StatusNotify status) =>
-			{
-				taskStatuses_.OnNext(status);
-			};
-			taskStatuses_.ObserveOnDispatcher().Where(s => s.Link != null).Buffer(TimeSpan.FromSeconds(1)).Subscribe((IList<StatusNotify> statuses) =>
+			_cutwiseAgentClient.OnFileStatusNotify += taskStatuses_.OnNext;
+			IDisposable linkToasts = taskStatuses_.ObserveOnDispatcher().Where(s => s.Link != null).Buffer(TimeSpan.FromSeconds(1)).Subscribe((IList<StatusNotify> statuses) =>
 			{
 				foreach (var g in statuses.GroupBy(s => s.TaskId))
 				{
@@ -351,7 +348,7 @@ namespace MisaZa
 			IDisposable filterDateToFileEvent = TasksViewModel.WhenValueChanged(vm => vm.DateFilteringRange, notifyOnInitialValue: true).BindTo(FileEventsViewModel, vm => vm.DateFilteringRange);
 			IDisposable filterTagToTasks = this.WhenValueChanged(vm => vm.SelectedTag, notifyOnInitialValue: true).BindTo(TasksViewModel, vm => vm.SelectedTag);
 
-			agentConfig_.Config
+			IDisposable showEstimateColumn = agentConfig_.Config
 				.Select(config => config.ShowEstimations)
 				.ObserveOnDispatcher()
 				.Subscribe(show => TasksViewModel.ShowEstimateColumn = show);
@@ -360,12 +357,13 @@ namespace MisaZa
 				.WhereReasonsAre(ListChangeReason.Add, ListChangeReason.AddRange)
 				.Subscribe(changes =>
 				{
-					this.LastFileEvent = changes.LastOrDefault().Item.Current;
+					var change = changes.Last();
+					this.LastFileEvent = change.Reason == ListChangeReason.AddRange ? change.Range.LastOrDefault() : change.Item.Current;
 				});
 
 			var tagsChange = taskRepository_.Tags.Connect().ObserveOnDispatcher().Bind(out tags_).Subscribe();
 
-			_cleanup = new CompositeDisposable(filterSearchToFileEvent, filterStatusToFileEvent, filterDateToFileEvent, filterTagToTasks, updateLastFileEvent, tagsChange);
+			_cleanup = new CompositeDisposable(filterSearchToFileEvent, filterStatusToFileEvent, filterDateToFileEvent, filterTagToTasks, updateLastFileEvent, tagsChange, linkToasts, showEstimateColumn);
 
 			SettingsExit = new RelayCommandAsync(() => OnSettingsExit(), o => true);
 		}
@@ -480,18 +478,20 @@ namespace MisaZa
 		public void Dispose()
 		{
 			this._cleanup.Dispose();
+			_cutwiseAgentClient.OnConnected -= cutwiseAgentClient_OnConnected;
+			_cutwiseAgentClient.OnFileStatusNotify -= taskStatuses_.OnNext;
 		}
 
-		public void OnFilesDropped(object sender, FilesDropEventArgs e)
+		public async void OnFilesDropped(object sender, FilesDropEventArgs e)
 		{
-			if (this.LoginViewModel.UserInfo == null)
+			if (this.LoginViewModel.UserInfo == null || this.LoginViewModel.UserInfo.Id < 0)
 			{
 				DialogCoordinator.Instance.ShowMessageAsync(this, "Error!", "Can't upload file no user logged in!");
 				return;
 			}
 			if (this.LoginViewModel.UserInfo != null && e.Files != null && e.Files.Count > 0)
 			{
-				this.UploadFiles(e.Files.ToArray());
+				await this.PreUploadFiles(e.Files.ToArray());
 			}
 		}
 

@@ -82,13 +82,16 @@ namespace MisaZa.Services
                                 .Include(t => t.Jobs).ThenInclude(t => t.Errors)
                                 .Where(expression).Take(tasksRecordsLimit);
 							
-                            uploadTasksCache_.AddOrUpdate(data.ToList());
+                            innerCache.AddOrUpdate(data.ToList());
                         });
 
-                        tags_.Clear();
-                        var list = new List<string>() { "All" };
-                        list.AddRange(uploadTasksCache_.Items.Select(t => t.Tag).Distinct().Where(tag => !string.IsNullOrEmpty(tag)).ToList());
-                        tags_.AddRange(list);
+                        tags_.Edit(innerTags =>
+                        {
+                            innerTags.Clear();
+                            var list = new List<string>() { "All" };
+                            list.AddRange(uploadTasksCache_.Items.Select(t => t.Tag).Distinct().Where(tag => !string.IsNullOrEmpty(tag)).ToList());
+                            innerTags.AddRange(list);
+                        });
                     }
                 }
             });
@@ -140,7 +143,7 @@ namespace MisaZa.Services
                             .SingleOrDefault(t => t.TaskId == status.TaskId);
 
                         _ = _agentConfig.CurrentConfig?.ShowEstimations;
-                        if (!_showEstimationsTasks && uploadTask.UploadType != UploadType.Normal) return;
+                        if (!_showEstimationsTasks && uploadTask is not null && uploadTask.UploadType != UploadType.Normal) return;
 
                         if (fileEvent is not null)
                         {
@@ -169,10 +172,13 @@ namespace MisaZa.Services
                     uploadTasksCache_.AddOrUpdate(uploadTask);
                 }
 
-                tags_.Clear();
-                var list = new List<string>() { "All" };
-                list.AddRange(uploadTasksCache_.Items.Select(t => t.Tag).Distinct().Where(tag => !string.IsNullOrEmpty(tag)).ToList());
-                tags_.AddRange(list);
+                tags_.Edit(innerTags =>
+                {
+                    innerTags.Clear();
+                    var list = new List<string>() { "All" };
+                    list.AddRange(uploadTasksCache_.Items.Select(t => t.Tag).Distinct().Where(tag => !string.IsNullOrEmpty(tag)).ToList());
+                    innerTags.AddRange(list);
+                });
 
             });            
         }

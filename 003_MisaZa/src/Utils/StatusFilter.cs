@@ -37,7 +37,7 @@ public class StatusFilter: BaseFilter
         filters.Add(new StatusFilter()
         {
             UploadTaskCondition = p => p.Status != UploadTaskStatus.Completed && p.Status != UploadTaskStatus.Error && p.Status != UploadTaskStatus.Cancelled && p.Status != UploadTaskStatus.Downloaded && p.Status != UploadTaskStatus.Done,
-            FileEventCondition = p => p.PostStatus != UploadTaskStatus.Completed && p.PostStatus != UploadTaskStatus.Error && p.PostStatus != UploadTaskStatus.Downloaded && p.PostStatus != UploadTaskStatus.Done,
+            FileEventCondition = p => p.PostStatus != UploadTaskStatus.Completed && p.PostStatus != UploadTaskStatus.Error && p.PostStatus != UploadTaskStatus.Cancelled && p.PostStatus != UploadTaskStatus.Downloaded && p.PostStatus != UploadTaskStatus.Done,
             Name = "In progress",
             Mode = StatusFilteringMode.InProgress
         });
@@ -61,7 +61,7 @@ public class StatusFilter: BaseFilter
         filters.Add(new StatusFilter()
         {
             UploadTaskCondition = p => p.Status == UploadTaskStatus.Downloaded || p.Status == UploadTaskStatus.Done,
-            FileEventCondition = p => p.PostStatus == UploadTaskStatus.Completed || p.PostStatus == UploadTaskStatus.Done,
+            FileEventCondition = p => p.PostStatus == UploadTaskStatus.Downloaded || p.PostStatus == UploadTaskStatus.Done,
             Name = "Saved",
             Mode = StatusFilteringMode.Saved
         });

@@ -70,12 +70,13 @@ namespace MisaZa.Views
         private void DateTree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
             // The StackPanel item holds the date pickers. An empty picker leaves that side open:
-            // no From date gives DateTime.MinValue, and no To date gives DateTime.MaxValue. The
-            // range is read only when this item becomes selected.
+            // no From date gives DateTime.MinValue, and no To date gives DateTime.MaxValue. A To
+            // date counts to the end of its day. The range is read only when this item becomes
+            // selected.
             if (e.NewValue is StackPanel)
             {
                 DateTime from = FromDate.SelectedDate != null ? FromDate.SelectedDate.Value : DateTime.MinValue;
-                DateTime to = ToDate.SelectedDate != null ? ToDate.SelectedDate.Value : DateTime.MaxValue;
+                DateTime to = ToDate.SelectedDate != null ? ToDate.SelectedDate.Value.AddDays(1).AddTicks(-1) : DateTime.MaxValue;
                 DateFilteringRange = new DateFilteringRange
                 {
                     From = from,

@@ -29,8 +29,8 @@ namespace MisaZa.Views
     public partial class StatusFilteringView : UserControl
     {
         /// <summary>
-        /// Defaults to StatusFilteringMode.All. The callback writes back through the CLR setter,
-        /// which does nothing when the value is already stored.
+        /// Defaults to StatusFilteringMode.All. The callback moves the tree selection to the new
+        /// mode, however the value was set.
         /// </summary>
         public static readonly DependencyProperty StateProperty = DependencyProperty.Register(
             nameof(StatusFilteringMode),
@@ -62,7 +62,7 @@ namespace MisaZa.Views
 
         private static void ModePropertyChange(DependencyObject dpo, DependencyPropertyChangedEventArgs args)
         {
-            ((StatusFilteringView)dpo).StatusFilteringMode = (StatusFilteringMode)args.NewValue;
+            ((StatusFilteringView)dpo).checkSelected();
         }
 
         public StatusFilteringView()

@@ -41,7 +41,7 @@ namespace MisaZa.Views
         /// null.
         /// </summary>
         MainWindowViewModel model_;
-        private readonly IDisposable _cleanup;
+        private IDisposable _cleanup;
 
         public string SelectedTag
         {
@@ -101,10 +101,12 @@ namespace MisaZa.Views
             if (model_ != e.NewValue)
             {
                 model_ = e.NewValue as MainWindowViewModel;
-                // Only Add and AddRange changes are passed on. The throttle means a burst of
-                // additions leads to one reselect, 100 ms after the last one. ObserveOnDispatcher
-                // is needed because the callback changes UI elements.
-                model_.Tags.ToObservableChangeSet()
+                // The previous model's subscription ends here; a DataContext that is not a view
+                // model leaves none. Only Add and AddRange changes are passed on. The throttle
+                // means a burst of additions leads to one reselect, 100 ms after the last one.
+                // ObserveOnDispatcher is needed because the callback changes UI elements.
+                _cleanup?.Dispose();
+                _cleanup = model_?.Tags.ToObservableChangeSet()
                     .WhereReasonsAre(ListChangeReason.AddRange,
                         ListChangeReason.Add)
                     .Throttle(TimeSpan.FromMilliseconds(100))

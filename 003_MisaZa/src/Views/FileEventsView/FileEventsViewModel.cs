@@ -100,7 +100,7 @@ namespace MisaZa.Views.FileEventsView
         {
             return _repository.FilterFileEventsAsync(
                 StatusFilter.GetFilterByFilteringMode(StatusFilteringMode).FileEventCondition
-                .AndAlso(t => t.TimeStamp >= DateFilteringRange.From && t.TimeStamp < DateFilteringRange.To)
+                .AndAlso(t => t.TimeStamp >= DateFilteringRange.From && t.TimeStamp <= DateFilteringRange.To)
             );
         }
 

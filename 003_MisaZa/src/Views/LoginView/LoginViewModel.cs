@@ -77,15 +77,15 @@ namespace MisaZa.Views.LoginView
                 .Subscribe(url => UserInfoURL = url);
 
             this.WhenAnyValue(vm => vm.UserInfo)
-                .Select(ui => ui != null)
+                .Select(ui => ui != null && ui.Id >= 0)
                 .BindTo(this, vm => vm.LoggedIn);
 
             this.WhenAnyValue(vm => vm.UserInfo)
-                .Select(ui => ui == null)
+                .Select(ui => ui == null || ui.Id < 0)
                 .BindTo(this, vm => vm.NotLoggedIn);
 
             this.WhenAnyValue(vm => vm.UserInfo)
-                .Where(ui => ui != null)
+                .Where(ui => ui != null && ui.Id >= 0)
                     .Subscribe(ex =>
                         CommonInteractions.CloseLoginDialog.Handle(Unit.Default).Subscribe()
                     );

@@ -195,10 +195,10 @@ namespace MisaZa.Views.TasksView
         private void ReloadTaskWithCurrentFilter()
         {
             // Combines the status condition and the date range into one expression with AndAlso so
-            // that the repository filters at its source; the upper bound here is exclusive.
+            // that the repository filters at its source; both bounds are inclusive, as in memory.
             _taskRepository.FilterTasksAsync(
                 StatusFilter.GetFilterByFilteringMode(StatusFilteringMode).UploadTaskCondition
-                    .AndAlso(t => t.NewTimeStamp >= DateFilteringRange.From && t.NewTimeStamp < DateFilteringRange.To)
+                    .AndAlso(t => t.NewTimeStamp >= DateFilteringRange.From && t.NewTimeStamp <= DateFilteringRange.To)
             );
         }
 
