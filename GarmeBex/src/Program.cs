@@ -42,7 +42,7 @@ namespace GarmeBex
         static string logPath = Path.Combine(GetPath(), "GarmeBex.log");
         static string httpLogPath = Path.Combine(GetPath(), "GarmeBexHttp.log");
         static string dbPath = "DataSource=" + CutwiseAgentCommon.DbPath.GetPath();
-        static string dbPathCachePath = Path.Combine(GetPath(), "cache");
+        static string cachePath = Path.Combine(GetPath(), "cache");
 
         /// <summary>
         /// Returns the common application data folder for the agent, creating it first so the log,
@@ -164,7 +164,7 @@ namespace GarmeBex
                     );
                     services.AddSqliteCache(options =>
                     {
-                        options.CachePath = dbPathCachePath;
+                        options.CachePath = cachePath;
                     });
 
                     // This must run before AddAccessTokenManagement so the client registered below

@@ -47,14 +47,13 @@ namespace GarmeBex
                 using (var scope = _scopeFactory.CreateScope())
                 {
                     var dbContext = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-                    var tasks = await dbContext.UploadTasks
+                    return await dbContext.UploadTasks
                         .Where(t => t.Status != UploadTaskStatus.Error
                                  && t.Status != UploadTaskStatus.Completed
                                  && t.Status != UploadTaskStatus.Cancelled
                                  && t.Status != UploadTaskStatus.Downloaded
                                  && t.Status != UploadTaskStatus.Done
                                  ).ToListAsync();
-                    return tasks;
                 }
             }
         }
@@ -175,7 +174,7 @@ namespace GarmeBex
                 using (var scope = _scopeFactory.CreateScope())
                 {
                     var dbContext = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-                    var task = await dbContext.UploadTasks
+                    var tasks = await dbContext.UploadTasks
                         .AsNoTracking()
                         .Where(t => t.TaskId == taskId)
                         .Include(t => t.Jobs)
@@ -183,7 +182,7 @@ namespace GarmeBex
                         .Include(t => t.Links)
                         .ToListAsync();
 
-                    return task.FirstOrDefault();
+                    return tasks.FirstOrDefault();
                 }
             }
         }
@@ -236,8 +235,8 @@ namespace GarmeBex
                 {
                     var dbContext = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
                     var task = await dbContext.UploadTasks.FindAsync(taskId);
-                    var ls = task.Status;
-                    if (ls == UploadTaskStatus.Cancelled)
+                    var oldStatus = task.Status;
+                    if (oldStatus == UploadTaskStatus.Cancelled)
                         return false; //ignore error from cancelled tasks.
 
                     task.Status = fatal || task.RetryCount > kMaxRetryCount ? UploadTaskStatus.Error : UploadTaskStatus.ErrorWaitForRetry;
@@ -251,7 +250,7 @@ namespace GarmeBex
                     {
                         UploadTaskId = task.TaskId,
                         TimeStamp = task.ErrorTimeStamp.Value,
-                        PreStatus = ls,
+                        PreStatus = oldStatus,
                         PostStatus = task.Status,
                         Error = errorCode,
                         ErrorMsg = errorMsg,
@@ -281,19 +280,19 @@ namespace GarmeBex
                         .Include(t => t.Jobs)
                         .SingleOrDefault();
 
-                    var ls = task.Status;
+                    var oldStatus = task.Status;
 
-                    if (newStatus == UploadTaskStatus.Cancelled && ls >= UploadTaskStatus.SendingToCloud)
+                    if (newStatus == UploadTaskStatus.Cancelled && oldStatus >= UploadTaskStatus.SendingToCloud)
                         return false; // if iddle interrupt falls in the process of sending to cloud - ignore.
 
-                    if (ls == UploadTaskStatus.Cancelled && (newStatus != UploadTaskStatus.Completed || task.SaveOptions != SaveOptions.StoreAndSave)
+                    if (oldStatus == UploadTaskStatus.Cancelled && (newStatus != UploadTaskStatus.Completed || task.SaveOptions != SaveOptions.StoreAndSave)
                                                          && (newStatus != UploadTaskStatus.Done && newStatus != UploadTaskStatus.Downloaded
-                                                             && newStatus != UploadTaskStatus.Prepared))// For DraravoCloud we still need to handle saveurl
+                                                             && newStatus != UploadTaskStatus.Prepared))// For StoreAndSave we still need to handle saveurl
                     {
                         return false;
                     }
 
-                    if (!ls.InProgress()
+                    if (!oldStatus.InProgress()
                         && task.Jobs.Where(t => t.Status == JobStatus.Queued).Count() <= 0
                         && newStatus == UploadTaskStatus.Cancelled)
                     {
@@ -335,13 +334,13 @@ namespace GarmeBex
                         case UploadTaskStatus.Downloaded:
                         case UploadTaskStatus.Done:
                             task.CompletedTimeStamp = DateTime.Now;
-                            if (additionalParams.Length == 1 && additionalParams[0] is string tmp)
+                            if (additionalParams.Length == 1 && additionalParams[0] is string savedFileName)
                             {
-                                task.SaveFileName = tmp;
+                                task.SaveFileName = savedFileName;
                             }
                             break;
                     }
-                    e = InitLogEvent(task, ls, newStatus);
+                    e = InitLogEvent(task, oldStatus, newStatus);
                     dbContext.FileEvents.Add(e);
                     await dbContext.SaveChangesAsync();
                 }
@@ -352,7 +351,7 @@ namespace GarmeBex
 
         internal FileEvent InitLogEvent(UploadTask task, UploadTaskStatus oldStatus, UploadTaskStatus newStatus)
         {
-            FileEvent e = new FileEvent
+            return new FileEvent
             {
                 UploadTaskId = task.TaskId,
                 TimeStamp = DateTime.Now,
@@ -360,7 +359,6 @@ namespace GarmeBex
                 PostStatus = newStatus,
                 UploadTask = task
             };
-            return e;
         }
 
         public async Task AddLink(int taskId, UploadTasksService.LinkInfo linkInfo)

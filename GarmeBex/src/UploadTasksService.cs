@@ -116,7 +116,7 @@ namespace GarmeBex
                     }
                     else if (updatedTask.FileEvents.Where(t => t.PostStatus == UploadTaskStatus.Completed).Count() > 0 && e.UploadTask.SaveOptions == SaveOptions.StoreAndSave)
                     {
-                        // do not retry file loading with SaveOptions.requestProcessing
+                        // do not retry file loading with SaveOptions.StoreAndSave
                         await HandleReadyToDownloadTask(updatedTask);
                     }
                     else
@@ -154,7 +154,7 @@ namespace GarmeBex
                 .Subscribe(async (e) => await HandleReadyToSaveLink(e.UploadTask));
 
             _cutwiseLogin = cutwiseLogin;
-            _events.FileEventsStream.Where((e) => e.HttpCode == 401)
+            _events.FileEventsStream.Where((e) => e.HttpCode == (int)HttpStatusCode.Unauthorized)
                 .Subscribe((e) =>
                 {
                     // user access token is expired
@@ -192,9 +192,7 @@ namespace GarmeBex
             }
 
             await _httpLogger.LogRequest(request);
-            var result = await client.SendAsync(request, cancellationToken);
-
-            return result;
+            return await client.SendAsync(request, cancellationToken);
         }
 
         private void HandleJobFatalError(Job job)
@@ -231,8 +229,7 @@ namespace GarmeBex
                     {
                         var content = await result.Content.ReadAsStringAsync(token);
 
-                        var responseJson = content;
-                        var res = parseJobResponse(responseJson);
+                        var res = parseJobResponse(content);
 
                         if (res == null)
                         {
@@ -293,9 +290,9 @@ namespace GarmeBex
                     {
                         tokenSource.Cancel();
                     }
-                    if (copyCancelationTokens_.TryRemove(taskId, out var tokenSource2))
+                    if (copyCancelationTokens_.TryRemove(taskId, out var copyTokenSource))
                     {
-                        tokenSource2.Cancel();
+                        copyTokenSource.Cancel();
                     }
                 }
             );
@@ -518,8 +515,6 @@ namespace GarmeBex
             if (func == null)
                 throw new ArgumentNullException("func");
 
-            var result = default(T);
-
             var token = System.IntPtr.Zero;
             if (!ProcessExtensions.GetSessionUserToken(ref token))
             {
@@ -529,16 +524,14 @@ namespace GarmeBex
 
             using (var hUserToken = new SafeAccessTokenHandle(token))
             {
-                result = WindowsIdentity.RunImpersonated(hUserToken, func);
+                return WindowsIdentity.RunImpersonated(hUserToken, func);
             }
-
-            return result;
         }
 
         public void FileOperation(Action action)
         {
             if (action == null)
-                throw new ArgumentNullException("func");
+                throw new ArgumentNullException(nameof(action));
 
             var token = System.IntPtr.Zero;
             if (!ProcessExtensions.GetSessionUserToken(ref token))
@@ -603,9 +596,9 @@ namespace GarmeBex
             CancellationTokenSource combinedTokenSource = null;
             try
             {
-                var prop = await _events.ReportFileStatus(taskId, UploadTaskStatus.InProgress);
+                var started = await _events.ReportFileStatus(taskId, UploadTaskStatus.InProgress);
 
-                if (!prop)
+                if (!started)
                 {
                     // task already canceled, do not start copy
                     return;
@@ -663,9 +656,9 @@ namespace GarmeBex
         private async Task HandleReadyToUploadTask(UploadTask task)
         {
             _logger.LogInformation("Queue task to upload: {filename} task id: {id}", task.TempFilePath, task.TaskId);
-            var prop = await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.UploadQueued);
+            var queued = await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.UploadQueued);
 
-            if (!prop)
+            if (!queued)
             {
                 // task already canceled or deleted, do not start upload
                 return;
@@ -690,8 +683,8 @@ namespace GarmeBex
                     var combinedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(token, tokenSource.Token);
                     cancelationTokens_.TryUpdate(task.TaskId, combinedTokenSource, tokenSource);
 
-                    var prop2 = await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.SendingToCloud);
-                    if (!prop2)
+                    var started = await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.SendingToCloud);
+                    if (!started)
                     {
                         // task already canceled, do not start upload
                         return;
@@ -700,8 +693,7 @@ namespace GarmeBex
 
                     var result = await FileOperation(async () =>
                     {
-                        var res = await UploadFile(task, combinedTokenSource.Token);
-                        return res;
+                        return await UploadFile(task, combinedTokenSource.Token);
                     });
                     await _httpLogger.LogResponse(result);
 
@@ -711,15 +703,13 @@ namespace GarmeBex
                     {
                         var path = await FileOperation(async () =>
                         {
-                            var res = await SaveResponseFile(task.SaveFilePath, clearUnwantedSymbolsFromFilename(result.Content.Headers.ContentDisposition.FileName), combinedTokenSource.Token, result);
-                            return res;
+                            return await SaveResponseFile(task.SaveFilePath, clearUnwantedSymbolsFromFilename(result.Content.Headers.ContentDisposition.FileName), combinedTokenSource.Token, result);
                         });
                         await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.Done, path);
                     }
                     else if (result.StatusCode == HttpStatusCode.OK && task.UploadType == UploadType.Estimate)
                     {
-                        var content = await result.Content.ReadAsStringAsync(token);
-                        var path = content;
+                        var path = await result.Content.ReadAsStringAsync(token);
                         if (!string.IsNullOrEmpty(path))
                         {
                             // estimation receive
@@ -729,9 +719,8 @@ namespace GarmeBex
                     else if (result.StatusCode == HttpStatusCode.Created)
                     {
                         var jsonString = await result.Content.ReadAsStringAsync();
-                        var responseJson = jsonString;
 
-                        var res = ParseResponse(responseJson);
+                        var res = ParseResponse(jsonString);
 
                         if (res != null)
                         {
@@ -770,14 +759,13 @@ namespace GarmeBex
                     else
                     {
                         var content = await result.Content.ReadAsStringAsync(token);
-                        var error = content;
-                        await _events.Error(task.TaskId, true, "HttpError", GetError(error), (int)result.StatusCode);
+                        await _events.Error(task.TaskId, true, "HttpError", GetError(content), (int)result.StatusCode);
                     }
                 }
                 catch (OperationCanceledException e)
                 {
-                    var task2 = await _events.GetTask(task.TaskId);
-                    if (task2.Status != UploadTaskStatus.Cancelled)
+                    var storedTask = await _events.GetTask(task.TaskId);
+                    if (storedTask.Status != UploadTaskStatus.Cancelled)
                     {
                         var message = e.InnerException != null ? e.InnerException.ToString() : "OperationCanceledException";
                         await _events.Error(task.TaskId, false, "TransferError", message, 0);
@@ -806,9 +794,9 @@ namespace GarmeBex
         private async Task HandleReadyToSaveLink(UploadTask task)
         {
             _logger.LogInformation($"Queue link to download: {task.Links.FirstOrDefault().Href} task id: {task.TaskId}");
-            var prop = await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.CloudUploaded);
+            var queued = await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.CloudUploaded);
 
-            if (!prop)
+            if (!queued)
             {
                 // task already canceled or deleted, do not start upload
                 return;
@@ -818,8 +806,8 @@ namespace GarmeBex
             {
                 try
                 {
-                    var prop2 = await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.CloudDownloaded);
-                    if (!prop2)
+                    var started = await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.CloudDownloaded);
+                    if (!started)
                     {
                         // task already canceled, do not start upload
                         return;
@@ -830,8 +818,7 @@ namespace GarmeBex
 
                     var result = await FileOperation(async () =>
                     {
-                        var res = await DownloadLink(task.Links.FirstOrDefault().Href, combinedTokenSource.Token);
-                        return res;
+                        return await DownloadLink(task.Links.FirstOrDefault().Href, combinedTokenSource.Token);
                     });
                     await _httpLogger.LogResponse(result);
 
@@ -843,8 +830,7 @@ namespace GarmeBex
                         var fileName = Path.GetFileNameWithoutExtension(task.OriginalFileName) + ext;
                         var path = await FileOperation(async () =>
                         {
-                            var res = await SaveResponseFile(task.SaveFilePath, fileName, combinedTokenSource.Token, result);
-                            return res;
+                            return await SaveResponseFile(task.SaveFilePath, fileName, combinedTokenSource.Token, result);
                         });
                         await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.Done, path);
                     }
@@ -855,14 +841,13 @@ namespace GarmeBex
                     else
                     {
                         var content = await result.Content.ReadAsStringAsync(token);
-                        var error = content;
-                        await _events.Error(task.TaskId, true, "HttpError", GetError(error), (int)result.StatusCode);
+                        await _events.Error(task.TaskId, true, "HttpError", GetError(content), (int)result.StatusCode);
                     }
                 }
                 catch (OperationCanceledException e)
                 {
-                    var task2 = await _events.GetTask(task.TaskId);
-                    if (task2.Status != UploadTaskStatus.Cancelled)
+                    var storedTask = await _events.GetTask(task.TaskId);
+                    if (storedTask.Status != UploadTaskStatus.Cancelled)
                     {
                         var message = e.InnerException != null ? e.InnerException.ToString() : "OperationCanceledException";
                         await _events.Error(task.TaskId, false, "TransferError", message);
@@ -891,9 +876,9 @@ namespace GarmeBex
         private async Task HandleReadyToDownloadTask(UploadTask task)
         {
             _logger.LogInformation($"Queue task to download: {task.SaveFileName} task id: {task.TaskId}");
-            var prop = await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.CloudUploaded);
+            var queued = await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.CloudUploaded);
 
-            if (!prop)
+            if (!queued)
             {
                 // task already canceled or deleted, do not start upload
                 return;
@@ -903,8 +888,8 @@ namespace GarmeBex
             {
                 try
                 {
-                    var prop2 = await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.CloudDownloaded);
-                    if (!prop2)
+                    var started = await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.CloudDownloaded);
+                    if (!started)
                     {
                         // task already canceled, do not start upload
                         return;
@@ -915,8 +900,7 @@ namespace GarmeBex
 
                     var result = await FileOperation(async () =>
                     {
-                        var res = await DownloadFile(task, combinedTokenSource.Token);
-                        return res;
+                        return await DownloadFile(task, combinedTokenSource.Token);
                     });
                     await _httpLogger.LogResponse(result);
 
@@ -926,8 +910,7 @@ namespace GarmeBex
                     {
                         var path = await FileOperation(async () =>
                         {
-                            var res = await SaveResponseFile(task.SaveFilePath, task.SaveFileName, combinedTokenSource.Token, result);
-                            return res;
+                            return await SaveResponseFile(task.SaveFilePath, task.SaveFileName, combinedTokenSource.Token, result);
                         });
                         await _events.ReportFileStatus(task.TaskId, UploadTaskStatus.Downloaded, path);
                     }
@@ -938,15 +921,14 @@ namespace GarmeBex
                     else
                     {
                         var content = await result.Content.ReadAsStringAsync(token);
-                        var error = content;
-                        await _events.Error(task.TaskId, true, "HttpError", GetError(error), (int)result.StatusCode);
+                        await _events.Error(task.TaskId, true, "HttpError", GetError(content), (int)result.StatusCode);
                     }
                 }
                 catch (OperationCanceledException e)
                 {
                     _logger.LogInformation("Task canceled: {taskid} {filePath}", task.TaskId, task.TempFilePath);
-                    var task2 = await _events.GetTask(task.TaskId);
-                    if (task2.Status != UploadTaskStatus.Cancelled)
+                    var storedTask = await _events.GetTask(task.TaskId);
+                    if (storedTask.Status != UploadTaskStatus.Cancelled)
                     {
                         var message = e.InnerException != null ? e.InnerException.ToString() : "OperationCanceledException";
                         await _events.Error(task.TaskId, false, "TransferError", message);
@@ -1082,9 +1064,7 @@ namespace GarmeBex
 
         private static long CalculateFileSize(string filePath)
         {
-            var fileInfo = new System.IO.FileInfo(filePath);
-            var size = fileInfo.Length;
-            return size;
+            return new System.IO.FileInfo(filePath).Length;
         }
 
         private async Task<HttpResponseMessage> UploadFile(UploadTask task, CancellationToken cancellationToken)
@@ -1155,9 +1135,7 @@ namespace GarmeBex
             request.Content = form;
 
             await _httpLogger.LogRequest(request);
-            var result = await client.SendAsync(request, cancellationToken);
-
-            return result;
+            return await client.SendAsync(request, cancellationToken);
         }
 
         private async Task<HttpResponseMessage> DownloadFile(UploadTask task, CancellationToken cancellationToken)
@@ -1179,9 +1157,7 @@ namespace GarmeBex
             var request = new HttpRequestMessage(HttpMethod.Get, task.SaveUrl);
 
             await _httpLogger.LogRequest(request);
-            var result = await client.SendAsync(request, cancellationToken);
-
-            return result;
+            return await client.SendAsync(request, cancellationToken);
         }
 
         private async Task<HttpResponseMessage> DownloadLink(string href, CancellationToken cancellationToken)
@@ -1194,9 +1170,7 @@ namespace GarmeBex
             var request = new HttpRequestMessage(HttpMethod.Get, href);
 
             await _httpLogger.LogRequest(request);
-            var result = await client.SendAsync(request, cancellationToken);
-
-            return result;
+            return await client.SendAsync(request, cancellationToken);
         }
 
         private static string GetError(string jsonString)
