@@ -81,7 +81,7 @@ namespace CutwiseAgentExample
 
         static object Query(string sql, int id)
         {
-            using (new SingleGlobalInstance(-1))
+            using (new SingleGlobalInstance(Timeout.Infinite))
             using (var connection = new SqliteConnection($"Data Source={DbPath.GetPath()};Mode=ReadOnly"))
             {
                 connection.Open();

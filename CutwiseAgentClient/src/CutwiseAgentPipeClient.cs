@@ -94,8 +94,8 @@ namespace CutwiseAgentClient
                 return false;
             }
 
-            UploaderCommand loginCommand = new UploaderCommand() { CommandName = "LoginCheck" };
-            await pipe_.SendCommandAsync(JsonConvert.SerializeObject(loginCommand, Formatting.Indented));
+            UploaderCommand checkLoginCommand = new UploaderCommand() { CommandName = "LoginCheck" };
+            await pipe_.SendCommandAsync(JsonConvert.SerializeObject(checkLoginCommand, Formatting.Indented));
             return true;
         }
 
@@ -106,8 +106,8 @@ namespace CutwiseAgentClient
                 return false;
             }
 
-            UploaderCommand loginCommand = new UploaderCommand() { CommandName = "Logout" };
-            await pipe_.SendCommandAsync(JsonConvert.SerializeObject(loginCommand, Formatting.Indented));
+            UploaderCommand logoutCommand = new UploaderCommand() { CommandName = "Logout" };
+            await pipe_.SendCommandAsync(JsonConvert.SerializeObject(logoutCommand, Formatting.Indented));
             return true;
         }
 
@@ -130,8 +130,8 @@ namespace CutwiseAgentClient
                 return false;
             }
 
-            UploaderCommand uploadFileCommand = new UploaderCommand() { CommandName = "CancelUploadTaskParam", Param = new UploadTaskActionParam { TaskId= TaskId } };
-            await pipe_.SendCommandAsync(JsonConvert.SerializeObject(uploadFileCommand, Formatting.Indented));
+            UploaderCommand cancelCommand = new UploaderCommand() { CommandName = "CancelUploadTaskParam", Param = new UploadTaskActionParam { TaskId= TaskId } };
+            await pipe_.SendCommandAsync(JsonConvert.SerializeObject(cancelCommand, Formatting.Indented));
             return true;
         }
 
@@ -142,8 +142,8 @@ namespace CutwiseAgentClient
                 return false;
             }
 
-            UploaderCommand uploadFileCommand = new UploaderCommand() { CommandName= "ReplayUploadTaskParam", Param = new UploadTaskActionParam { TaskId = TaskId } };
-            await pipe_.SendCommandAsync(JsonConvert.SerializeObject(uploadFileCommand, Formatting.Indented));
+            UploaderCommand replayCommand = new UploaderCommand() { CommandName= "ReplayUploadTaskParam", Param = new UploadTaskActionParam { TaskId = TaskId } };
+            await pipe_.SendCommandAsync(JsonConvert.SerializeObject(replayCommand, Formatting.Indented));
             return true;
         }
 
@@ -172,8 +172,8 @@ namespace CutwiseAgentClient
                 return;
             }
 
-            UploaderCommand bonjour = new UploaderCommand() { CommandName = "SaveConfig", Param = config };
-            await pipe_.SendCommandAsync(JsonConvert.SerializeObject(bonjour, Formatting.Indented));
+            UploaderCommand saveConfigCommand = new UploaderCommand() { CommandName = "SaveConfig", Param = config };
+            await pipe_.SendCommandAsync(JsonConvert.SerializeObject(saveConfigCommand, Formatting.Indented));
         }
 
         private void ReadDataEvent(object sender, PipeEventArgs e)
@@ -184,9 +184,9 @@ namespace CutwiseAgentClient
             {
                 JObject o = JObject.Parse(s);
 
-                string commmandName = (string)o["CommandName"];
+                string commandName = (string)o["CommandName"];
 
-                switch (commmandName)
+                switch (commandName)
                 {
                     case "CutwiseUserInfo":
                         {
@@ -196,14 +196,14 @@ namespace CutwiseAgentClient
                         break;
                     case "UploadFile":
                         {
-                            var statuses = o["Param"].ToObject<StatusNotify>();
-                            OnFileStatusNotify?.Invoke(statuses);
+                            var status = o["Param"].ToObject<StatusNotify>();
+                            OnFileStatusNotify?.Invoke(status);
                         }
                         break;
                     case "Config":
                         {
-                            var status = o["Param"].ToObject<CutwiseAgentConfig>();
-                            OnConfig?.Invoke(status);
+                            var config = o["Param"].ToObject<CutwiseAgentConfig>();
+                            OnConfig?.Invoke(config);
                         }
                         break;
                     case "HttpAnswerParam":
@@ -227,8 +227,8 @@ namespace CutwiseAgentClient
             {
                 return false;
             }
-                UploaderCommand uploadFileCommand = new UploaderCommand() { CommandName = "HttpRequestParam", Param = apiReqParams };
-                await pipe_.SendCommandAsync(JsonConvert.SerializeObject(uploadFileCommand, Formatting.Indented));
+                UploaderCommand apiRequestCommand = new UploaderCommand() { CommandName = "HttpRequestParam", Param = apiReqParams };
+                await pipe_.SendCommandAsync(JsonConvert.SerializeObject(apiRequestCommand, Formatting.Indented));
             return true;
         }
     }
