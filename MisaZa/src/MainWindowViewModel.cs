@@ -69,7 +69,7 @@ namespace MisaZa
 			}
 			set
 			{
-				if (object.Equals((object)this.fileEventsViewModel_, (object)value))
+				if (object.Equals(this.fileEventsViewModel_, value))
 					return;
 				this.fileEventsViewModel_ = value;
 				this.OnPropertyChanged("FileEventsViewModel");
@@ -85,7 +85,7 @@ namespace MisaZa
 			}
 			set
 			{
-				if (object.Equals((object)this.tasksViewModel_, (object)value))
+				if (object.Equals(this.tasksViewModel_, value))
 					return;
 				this.tasksViewModel_ = value;
 				this.OnPropertyChanged("TasksViewModel");
@@ -101,7 +101,7 @@ namespace MisaZa
 			}
 			set
 			{
-				if (object.Equals((object)this.loginViewModel_, (object)value))
+				if (object.Equals(this.loginViewModel_, value))
 					return;
 				this.loginViewModel_ = value;
 				this.OnPropertyChanged("LoginViewModel");
@@ -117,7 +117,7 @@ namespace MisaZa
 			}
 			set
 			{
-				if (object.Equals((object)this.settingsViewModel_, (object)value))
+				if (object.Equals(this.settingsViewModel_, value))
 					return;
 				this.settingsViewModel_ = value;
 				this.OnPropertyChanged("SettingsViewModel");
@@ -135,7 +135,7 @@ namespace MisaZa
 			}
 			set
 			{
-				if (object.Equals((object)this.cancelUploadCommand_, (object)value))
+				if (object.Equals(this.cancelUploadCommand_, value))
 					return;
 				this.cancelUploadCommand_ = value;
 				this.OnPropertyChanged("CancelUploadCommand");
@@ -151,7 +151,7 @@ namespace MisaZa
 			}
 			set
 			{
-				if (object.Equals((object)this.replayUploadCommand_, (object)value))
+				if (object.Equals(this.replayUploadCommand_, value))
 					return;
 				this.replayUploadCommand_ = value;
 				this.OnPropertyChanged("ReplayUploadCommand");
@@ -167,7 +167,7 @@ namespace MisaZa
 			}
 			set
 			{
-				if (object.Equals((object)this.openSettingsCommand_, (object)value))
+				if (object.Equals(this.openSettingsCommand_, value))
 					return;
 				this.openSettingsCommand_ = value;
 				this.OnPropertyChanged("OpenSettingsCommand");
@@ -183,7 +183,7 @@ namespace MisaZa
 			}
 			set
 			{
-				if (object.Equals((object)this.revealInExplorer_, (object)value))
+				if (object.Equals(this.revealInExplorer_, value))
 					return;
 				this.revealInExplorer_ = value;
 				this.OnPropertyChanged("RevealInExplorer");
@@ -199,7 +199,7 @@ namespace MisaZa
 			}
 			set
 			{
-				if (object.Equals((object)this.revealSavedInExplorer_, (object)value))
+				if (object.Equals(this.revealSavedInExplorer_, value))
 					return;
 				this.revealSavedInExplorer_ = value;
 				this.OnPropertyChanged("RevealSavedInExplorer");
@@ -215,7 +215,7 @@ namespace MisaZa
 			}
 			set
 			{
-				if (object.Equals((object)this.settingsExit_, (object)value))
+				if (object.Equals(this.settingsExit_, value))
 					return;
 				this.settingsExit_ = value;
 				this.OnPropertyChanged("SettingsExit");
@@ -231,7 +231,7 @@ namespace MisaZa
 			}
 			set
 			{
-				if (object.Equals((object)this.navigateToLink_, (object)value))
+				if (object.Equals(this.navigateToLink_, value))
 					return;
 				this.navigateToLink_ = value;
 				this.OnPropertyChanged("NavigateToLink");
@@ -254,7 +254,7 @@ namespace MisaZa
 			}
 			set
 			{
-				if (object.Equals((object)this.lastFileEvent_, (object)value))
+				if (object.Equals(this.lastFileEvent_, value))
 					return;
 				this.lastFileEvent_ = value;
 				this.OnPropertyChanged("LastFileEvent");
@@ -432,7 +432,7 @@ namespace MisaZa
 								return;
 							if (!dataContext.DontUse && selected != null)
 							{
-								var json = JsonConvert.SerializeObject((Dictionary<string, object>)selected.Meta);
+								var json = JsonConvert.SerializeObject(selected.Meta);
 								foreach (var a in matchedFiles)
 								{
 									a.JsonMetaData = json;
@@ -457,7 +457,7 @@ namespace MisaZa
 							{
 								using (var writer = new Utf8JsonWriter(stream))
 								{
-									System.Text.Json.JsonSerializer.Serialize<object>(writer, (Dictionary<string, object>)p.Meta);
+									System.Text.Json.JsonSerializer.Serialize<object>(writer, p.Meta);
 								}
 								json = Encoding.UTF8.GetString(stream.ToArray());
 							}

@@ -7,6 +7,7 @@ using ReactiveUI;
 using System.Reactive;
 using System.Reactive.Linq;
 using CutwiseAgentCommon.Models;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
@@ -19,7 +20,7 @@ namespace MisaZa.Services
 {
     public class FileTaskRepositoryService
     {
-        const int kDBTimeout = -1; //-1 infinite
+        const int kDBTimeout = Timeout.Infinite;
         const int eventsRecordsLimit = 10000;
         const int eventsRecordsPerTaskLimit = 50;
         const int tasksRecordsLimit = 5000;
@@ -71,7 +72,6 @@ namespace MisaZa.Services
                 {
                     using (ApplicationDbContext dbcontext = new ApplicationDbContext(dbOptions.Options))
                     {
-                        _ = _agentConfig.CurrentConfig?.ShowEstimations;
                         uploadTasksCache_.Edit(innerCache =>
                         {
                             innerCache.Clear();
@@ -106,7 +106,6 @@ namespace MisaZa.Services
                 {
                     using (ApplicationDbContext dbcontext = new ApplicationDbContext(dbOptions.Options))
                     {
-                        _ = _agentConfig.CurrentConfig?.ShowEstimations;
                         var data = dbcontext.FileEvents.AsNoTracking()
                             .Where(expression)
                             .Include(fe => fe.UploadTask)
@@ -142,7 +141,6 @@ namespace MisaZa.Services
                             .Include(t => t.Jobs).ThenInclude(t => t.Errors)
                             .SingleOrDefault(t => t.TaskId == status.TaskId);
 
-                        _ = _agentConfig.CurrentConfig?.ShowEstimations;
                         if (!_showEstimationsTasks && uploadTask is not null && uploadTask.UploadType != UploadType.Normal) return;
 
                         if (fileEvent is not null)

@@ -27,26 +27,26 @@ namespace MisaZa.Views
         /// value back through the CLR setter, where the equality check stops it from being set
         /// again.
         /// </summary>
-        public static readonly DependencyProperty StateProperty = DependencyProperty.Register(
+        public static readonly DependencyProperty DateFilteringRangeProperty = DependencyProperty.Register(
             nameof(DateFilteringRange),
             typeof(DateFilteringRange),
             typeof(DateFilteringView),
-            new UIPropertyMetadata(new DateFilteringRange() { From = DateTime.Today }, ModePropertyChange)
+            new UIPropertyMetadata(new DateFilteringRange() { From = DateTime.Today }, DateFilteringRangePropertyChange)
         );
 
         public DateFilteringRange DateFilteringRange
         {
-            get => (DateFilteringRange)GetValue(StateProperty);
+            get => (DateFilteringRange)GetValue(DateFilteringRangeProperty);
             set
             {
                 // Calls SetValue only when the value differs by the type's != test, so writing
                 // back the same value does nothing.
                 if (DateFilteringRange != value)
-                    SetValue(StateProperty, value);
+                    SetValue(DateFilteringRangeProperty, value);
             }
         }
 
-        private static void ModePropertyChange(DependencyObject dpo, DependencyPropertyChangedEventArgs args)
+        private static void DateFilteringRangePropertyChange(DependencyObject dpo, DependencyPropertyChangedEventArgs args)
         {
             ((DateFilteringView)dpo).DateFilteringRange = (DateFilteringRange)args.NewValue;
         }

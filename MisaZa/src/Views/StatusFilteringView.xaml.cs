@@ -32,23 +32,23 @@ namespace MisaZa.Views
         /// Defaults to StatusFilteringMode.All. The callback moves the tree selection to the new
         /// mode, however the value was set.
         /// </summary>
-        public static readonly DependencyProperty StateProperty = DependencyProperty.Register(
+        public static readonly DependencyProperty StatusFilteringModeProperty = DependencyProperty.Register(
             nameof(StatusFilteringMode),
             typeof(StatusFilteringMode),
             typeof(StatusFilteringView),
-            new UIPropertyMetadata(StatusFilteringMode.All, ModePropertyChange)
+            new UIPropertyMetadata(StatusFilteringMode.All, StatusFilteringModePropertyChange)
         );
 
         public StatusFilteringMode StatusFilteringMode
         {
-            get => (StatusFilteringMode)GetValue(StateProperty);
+            get => (StatusFilteringMode)GetValue(StatusFilteringModeProperty);
             set
             {
                 // After a real change, checkSelected moves the tree selection to the panel whose
                 // Tag matches the new mode.
                 if (StatusFilteringMode != value)
                 {
-                    SetValue(StateProperty, value);
+                    SetValue(StatusFilteringModeProperty, value);
                     checkSelected();
                 }
             }
@@ -60,7 +60,7 @@ namespace MisaZa.Views
         /// </summary>
         Dictionary<string, Brush> brushes_ = new Dictionary<string, Brush>();
 
-        private static void ModePropertyChange(DependencyObject dpo, DependencyPropertyChangedEventArgs args)
+        private static void StatusFilteringModePropertyChange(DependencyObject dpo, DependencyPropertyChangedEventArgs args)
         {
             ((StatusFilteringView)dpo).checkSelected();
         }
@@ -149,10 +149,9 @@ namespace MisaZa.Views
             if (e.NewValue is StackPanel st)
             {
                 paintStackPanelForeground(st, true);
-                var val = (MisaZa.Utils.StatusFilteringMode)st.Tag;
                 // The setter's checkSelected finds this container already selected, so it does not
                 // loop back.
-                StatusFilteringMode = val;
+                StatusFilteringMode = (MisaZa.Utils.StatusFilteringMode)st.Tag;
             }
             else
             {

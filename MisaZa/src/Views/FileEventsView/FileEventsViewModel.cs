@@ -74,7 +74,7 @@ namespace MisaZa.Views.FileEventsView
         {
             _repository = repository;
             var searchFilter = this.WhenValueChanged(t => t.SearchString).Select(BuildSearchFilter);
-            var statusFilter = this.WhenValueChanged(t => t.DateFilteringRange).Select(BuildDateFilter);
+            var dateFilter = this.WhenValueChanged(t => t.DateFilteringRange).Select(BuildDateFilter);
 
             var reloadFileEvents = this.WhenAnyPropertyChanged("StatusFilteringMode", "DateFilteringRange")
                 .Do(vm => ReloadFileEventsWithCurrentFilter())
@@ -84,7 +84,7 @@ namespace MisaZa.Views.FileEventsView
                 .FileEvents
                 .Connect()
                 .Filter(searchFilter)
-                .Filter(statusFilter)
+                .Filter(dateFilter)
                 .Sort(SortExpressionComparer<FileEvent>.Descending(t => t.EventId))
                 .ObserveOnDispatcher()
                 .Bind(out fileEvents_)

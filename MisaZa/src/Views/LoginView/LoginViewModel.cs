@@ -86,7 +86,7 @@ namespace MisaZa.Views.LoginView
 
             this.WhenAnyValue(vm => vm.UserInfo)
                 .Where(ui => ui != null && ui.Id >= 0)
-                    .Subscribe(ex =>
+                    .Subscribe(ui =>
                         CommonInteractions.CloseLoginDialog.Handle(Unit.Default).Subscribe()
                     );
 

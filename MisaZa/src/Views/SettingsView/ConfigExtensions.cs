@@ -9,21 +9,21 @@ namespace MisaZa.Views.SettingsView
 {
     public static class ConfigExtensions
     {
-        public static T GetCopy<T>(this T S)
+        public static T GetCopy<T>(this T source)
         {
             T dest = Activator.CreateInstance <T>();
 
-            foreach (var fieldInfo in dest.GetType().GetProperties())
+            foreach (var property in dest.GetType().GetProperties())
             {
                 // Read-only properties are skipped, as are properties whose type name contains
                 // EntitySet; those keep their defaults in the copy.
-                if (!fieldInfo.CanWrite || fieldInfo.PropertyType.Name.Contains("EntitySet"))
+                if (!property.CanWrite || property.PropertyType.Name.Contains("EntitySet"))
                 {
                     continue;
                 }
 
-                var value = S.GetType().GetProperty(fieldInfo.Name).GetValue(S, null);
-                fieldInfo.SetValue(dest, value, null);
+                var value = source.GetType().GetProperty(property.Name).GetValue(source, null);
+                property.SetValue(dest, value, null);
             }
             return dest;
         }

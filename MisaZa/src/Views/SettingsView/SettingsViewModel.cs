@@ -408,14 +408,14 @@ namespace MisaZa.Views.SettingsView
               return;
           }
 
-          var exicted = presetList.Where(p => p.Pattern == newPreset.Pattern).FirstOrDefault();
-          if(exicted != null)
+          var existing = presetList.Where(p => p.Pattern == newPreset.Pattern).FirstOrDefault();
+          if(existing != null)
           {
               if (await DialogCoordinator.Instance.ShowMessageAsync(this, "Information",
-                  $"There is already preset for this pattern {newPreset.Pattern}: \"{exicted.Title}\", replace with \"{newPreset.Title}\"?",
+                  $"There is already preset for this pattern {newPreset.Pattern}: \"{existing.Title}\", replace with \"{newPreset.Title}\"?",
                   MessageDialogStyle.AffirmativeAndNegative) == MessageDialogResult.Affirmative)
               {
-                  presetList.Remove(exicted);
+                  presetList.Remove(existing);
               }
               else
               {
